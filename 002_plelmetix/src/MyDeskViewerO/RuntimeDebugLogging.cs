@@ -1,0 +1,2 @@
+namespace pl.elmetix.MyDeskViewerO {
+}
