@@ -395,25 +395,70 @@ namespace elmetix
 		/// </summary>
 		static ShutdownCoordinator()
 		{
+			_cts = new CancellationTokenSource();
+			_tasks = new ConcurrentBag<Task>();
+			_toDispose = new List<IDisposable>();
+			_toAsyncDispose = new List<IAsyncDisposable>();
 		}
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void RegisterTask(Task t)
 		{
+			if (t != null)
+				_tasks.Add(t);
 		}
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void Register(IDisposable d)
 		{
+			if (d != null)
+				lock (_toDispose)
+					_toDispose.Add(d);
 		}
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void Register(IAsyncDisposable d)
 		{
+			if (d != null)
+				lock (_toAsyncDispose)
+					_toAsyncDispose.Add(d);
 		}
 		/// <summary>
-		/// When no argument is passed, timeoutSeconds is 2.
+		/// When no argument is passed, timeoutSeconds is 2. Cancels, waits for the registered tasks
+		/// up to the timeout, then disposes what was registered; each is stopped once.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void StopAll(int timeoutSeconds = 2)
 		{
+			try { _cts.Cancel(); } catch (AggregateException ex) { elog.logSpecial("ShutdownCoordinator cancel: " + ex.Message); }
+			var tasks = new List<Task>();
+			while (_tasks.TryTake(out Task t))
+				tasks.Add(t);
+			try
+			{
+				Task.WaitAll(tasks.ToArray(), TimeSpan.FromSeconds(timeoutSeconds));
+			}
+			catch (AggregateException ex)
+			{
+				elog.logSpecial("ShutdownCoordinator tasks: " + ex.Message);
+			}
+			IDisposable[] disposables;
+			lock (_toDispose)
+			{
+				disposables = _toDispose.ToArray();
+				_toDispose.Clear();
+			}
+			IAsyncDisposable[] asyncDisposables;
+			lock (_toAsyncDispose)
+			{
+				asyncDisposables = _toAsyncDispose.ToArray();
+				_toAsyncDispose.Clear();
+			}
+			foreach (IDisposable d in disposables)
+			{
+				try { d.Dispose(); } catch (Exception ex) { elog.logSpecial("ShutdownCoordinator dispose: " + ex.Message); }
+			}
+			foreach (IAsyncDisposable d in asyncDisposables)
+			{
+				try { d.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(timeoutSeconds)); } catch (Exception ex) { elog.logSpecial("ShutdownCoordinator dispose: " + ex.Message); }
+			}
 		}
 	}
 	public sealed class StatData

@@ -73,8 +73,8 @@ namespace elmetix
 		public static DateTime startedAtx { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
 		public static string startedAt { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
 		public static string startedAtDay { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
-		public static string copy_projectPath { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
-		public static string[] copy_skips { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+		public static string copy_projectPath { [MethodImpl(MethodImplOptions.NoInlining)] set { _copyProjectPath = value; } }
+		public static string[] copy_skips { [MethodImpl(MethodImplOptions.NoInlining)] set { _copySkips = value; } }
 		public static string version1 { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
 		public static string version2 { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
 		private static string zip7path { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
@@ -335,6 +335,15 @@ namespace elmetix
 			_ = DirDeleteW(path);  
 		}
 		public static string pubDNSip { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
+		private const string srcRelease1 = "release";
+		/// <summary>
+		/// Unset copy settings fall back to Documents/projects_copy, skipping .git, .vs and node_modules.
+		/// </summary>
+		private static void GetSetPaths()
+		{
+			_copyProjectPath ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "projects_copy");
+			_copySkips ??= [".git", ".vs", "node_modules"];
+		}
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static async void CopyVSprojectDirectory(string text, int what = 1, [CallerMemberName] string from = "")
 		{
