@@ -26,6 +26,8 @@ namespace pl.elmetix.eViewCore
         [JsonPropertyName("GroupName")] public string GroupName { get; set; } = "";
         [JsonPropertyName("Fav")] public int Fav { get; set; }
         [JsonPropertyName("AccessPassword")] public string AccessPassword { get; set; } = "";
+        /// <summary>The saved device's note.</summary>
+        [JsonPropertyName("Description")] public string Description { get; set; } = "";
 
         /// <summary>Czy na serwerze istnieje rekord TEVMachines.</summary>
         [JsonPropertyName("HasMachineState")] public bool HasMachineState { get; set; }

@@ -21,5 +21,6 @@ namespace pl.elmetix.eViewCore
         [JsonPropertyName("GroupName")] public string GroupName { get; set; } = "";
         [JsonPropertyName("Merge")] public int Merge { get; set; }
         [JsonPropertyName("AccessPassword")] public string AccessPassword { get; set; } = "";
+        [JsonPropertyName("Description")] public string Description { get; set; } = "";
     }
 }

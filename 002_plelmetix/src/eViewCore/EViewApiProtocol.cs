@@ -132,6 +132,9 @@ public readonly struct RemoteSystemActionDefinition
     [MethodImpl(MethodImplOptions.NoInlining)]
     public RemoteSystemActionDefinition(RemoteSystemAction action, string label, bool separatorBefore = false)
     {
+        this.action = Action = action;
+        this.label = Label = label;
+        this.separatorBefore = SeparatorBefore = separatorBefore;
     }
 
     public RemoteSystemAction Action

@@ -119,10 +119,10 @@ namespace pl.elmetix.eViewCore {
         /// Serwer dopisuje wpis do logu maszyny (eview_machine_history, telemetry).
         /// </summary>
         public async Task<EViewApiMachineTelemetryWriteResponse> WriteMachineTelemetryAsync(string machineId, string machineSecret, string eventType, long uptimeSeconds, CancellationToken ct = default) {
-            return await SendAsync<EViewApiMachineTelemetryStartupRequest, EViewApiMachineTelemetryWriteResponse>(
+            return await SendAsync<EViewApiMachineActivityRequest, EViewApiMachineTelemetryWriteResponse>(
                 HttpMethod.Post,
                 RouteMachineTelemetry.Path,
-                new EViewApiMachineTelemetryStartupRequest(machineId, machineSecret, eventType, (int)Math.Min(uptimeSeconds, int.MaxValue)),
+                new EViewApiMachineActivityRequest { MachineId = machineId, MachineSecret = machineSecret, EventType = eventType, UptimeSeconds = (int)Math.Min(uptimeSeconds, int.MaxValue) },
                 ct: ct).ConfigureAwait(false);
         }
 
@@ -135,7 +135,7 @@ namespace pl.elmetix.eViewCore {
             return await SendAsync<EViewApiMachineAccessPasswordRequest, EViewApiMachineAccessPasswordResponse>(
                 HttpMethod.Post,
                 PathMachineAccessPassword,
-                new EViewApiMachineAccessPasswordRequest(machineId, machineSecret, rotate: false),
+                new EViewApiMachineAccessPasswordRequest { MachineId = machineId, MachineSecret = machineSecret, Rotate = false },
                 authenticated: false,
                 ct: ct).ConfigureAwait(false);
         }
@@ -144,10 +144,10 @@ namespace pl.elmetix.eViewCore {
         /// <include file="../../apps/EViewMAUI/KvmPlanOcr.xml" path="doc/member[@name='MD-O-ServerAccessPasswordSet']/remarks/*" />
         /// </summary>
         public async Task<EViewApiMachineAccessPasswordResponse> SetMachineAccessPasswordAsync(string machineId, string machineSecret, string password, CancellationToken ct = default) {
-            return await SendAsync<EViewApiMachineAccessPasswordSetRequest, EViewApiMachineAccessPasswordResponse>(
+            return await SendAsync<EViewApiMachineAccessPasswordRequest, EViewApiMachineAccessPasswordResponse>(
                 HttpMethod.Post,
                 PathMachineAccessPasswordSet,
-                new EViewApiMachineAccessPasswordSetRequest(machineId, machineSecret, password),
+                new EViewApiMachineAccessPasswordRequest { MachineId = machineId, MachineSecret = machineSecret, Password = password },
                 authenticated: false,
                 ct: ct).ConfigureAwait(false);
         }
@@ -159,7 +159,7 @@ namespace pl.elmetix.eViewCore {
             return await SendAsync<EViewApiMachineAccessPreferenceRequest, EViewApiMachineAccessPreferenceResponse>(
                 HttpMethod.Post,
                 PathMachineAccessPreferenceRead,
-                new EViewApiMachineAccessPreferenceRequest(machineId, machineSecret, allowWithoutPrompt: null),
+                new EViewApiMachineAccessPreferenceRequest { MachineId = machineId, MachineSecret = machineSecret, AllowWithoutPrompt = null },
                 authenticated: false,
                 ct: ct).ConfigureAwait(false);
         }
@@ -171,7 +171,7 @@ namespace pl.elmetix.eViewCore {
             return await SendAsync<EViewApiMachineAccessPreferenceRequest, EViewApiMachineAccessPreferenceResponse>(
                 HttpMethod.Post,
                 PathMachineAccessPreferenceWrite,
-                new EViewApiMachineAccessPreferenceRequest(machineId, machineSecret, allowWithoutPrompt),
+                new EViewApiMachineAccessPreferenceRequest { MachineId = machineId, MachineSecret = machineSecret, AllowWithoutPrompt = allowWithoutPrompt },
                 authenticated: false,
                 ct: ct).ConfigureAwait(false);
         }
@@ -199,7 +199,7 @@ namespace pl.elmetix.eViewCore {
             return await SendAsync<EViewApiServiceActionConsumeRequest, EViewApiServiceActionConsumeResponse>(
                 HttpMethod.Post,
                 PathServiceActionConsume,
-                new EViewApiServiceActionConsumeRequest(machineId, action.ToString(), token),
+                new EViewApiServiceActionConsumeRequest { MachineId = machineId, Action = action.ToString(), Token = token },
                 authenticated: false,
                 ct: ct).ConfigureAwait(false);
         }
@@ -414,10 +414,10 @@ namespace pl.elmetix.eViewCore {
             // Blank ids return false without any request being sent.
             if (string.IsNullOrWhiteSpace(machineId) || string.IsNullOrWhiteSpace(userMachine)) return false;
             string url = VppPeerWire.PathDeletePeer(peerId);
-            EViewApiDeletePeerResponse r = await SendAsync<EViewApiDeletePeerRequest, EViewApiDeletePeerResponse>(
+            EViewApiDeletePeerResponse r = await SendAsync<EViewApiPeerDeleteRequest, EViewApiDeletePeerResponse>(
                 HttpMethod.Post,
                 url,
-                new EViewApiDeletePeerRequest(machineId, userMachine),
+                new EViewApiPeerDeleteRequest { PeerId = peerId, MachineId = machineId, UserMachine = userMachine },
                 authenticated: true,
                 ct: ct).ConfigureAwait(false);
             // Only an explicit Deleted == true counts; a missing or false flag yields false.
@@ -438,7 +438,7 @@ namespace pl.elmetix.eViewCore {
             return await SendAsync<EViewApiPeerFavoriteRequest, EViewApiPeerFavoriteResponse>(
                     HttpMethod.Post,
                     url,
-                    new EViewApiPeerFavoriteRequest(machineId, userMachine, fav),
+                    new EViewApiPeerFavoriteRequest { PeerId = peerId, MachineId = machineId, UserMachine = userMachine, Fav = fav },
                     authenticated: true,
                     ct: ct)
                 .ConfigureAwait(false);
@@ -634,6 +634,128 @@ namespace pl.elmetix.eViewCore {
             }
 
             return buf;
+        }
+
+        // MARK: Routes
+
+        /// <summary>Origin serwera (scheme://host:port) albo pusty, gdy brak konfiguracji.</summary>
+        public string BaseUrl { get; }
+
+        /// <summary>
+        /// Keeps only the origin of an absolute URL (path, query and fragment dropped); blank gives
+        /// "". Text that is not an absolute URL is returned trimmed, for the caller to refuse.
+        /// </summary>
+        private static string NormalizeBaseUrlOrEmpty(string baseUrl) {
+            if (string.IsNullOrWhiteSpace(baseUrl)) return "";
+            string trimmed = baseUrl.Trim();
+            return Uri.TryCreate(trimmed, UriKind.Absolute, out Uri uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
+                ? uri.GetLeftPart(UriPartial.Authority)
+                : trimmed.TrimEnd('/');
+        }
+
+        /// <summary>Ścieżka trasy; FormatPath to ta sama ścieżka z miejscami {0}, {1}… do string.Format.</summary>
+        private sealed record ApiRoute(string Path) {
+            public string FormatPath => Path;
+        }
+
+        private static readonly ApiRoute RouteAuthLogin = new(ApiPrefix + "/auth/login");
+        private static readonly ApiRoute RouteAuthGoogle = new(ApiPrefix + "/auth/google");
+        private static readonly ApiRoute RouteAuthMicrosoft = new(ApiPrefix + "/auth/microsoft");
+        private static readonly ApiRoute RouteAuthMfaLogin = new(ApiPrefix + "/auth/mfa/login");
+        private static readonly ApiRoute RouteAuthLogout = new(ApiPrefix + "/auth/logout");
+        private static readonly ApiRoute RouteMfaSetup = new(ApiPrefix + "/auth/mfa/setup");
+        private static readonly ApiRoute RouteMfaSetupConfirm = new(ApiPrefix + "/auth/mfa/setup/confirm");
+        private static readonly ApiRoute RouteMfaStatus = new(ApiPrefix + "/auth/mfa/status");
+        private const string PathMfaDisable = ApiPrefix + "/auth/mfa/disable";
+        private static readonly ApiRoute RouteMe = new(ApiPrefix + "/me");
+        private static readonly ApiRoute RouteAccountDevices = new(ApiPrefix + "/account/devices");
+        private static readonly ApiRoute RouteAdminMachines = new(ApiPrefix + "/admin/machines");
+        private static readonly ApiRoute RouteAdminUsers = new(ApiPrefix + "/admin/users");
+        private static readonly ApiRoute RouteBootstrap = new(ApiPrefix + "/bootstrap");
+        private static readonly ApiRoute RouteSettings = new(ApiPrefix + "/settings");
+        private static readonly ApiRoute RouteAppUpdateManifest = new(ApiPrefix + "/updates/{0}/{1}/{2}");
+        private static readonly ApiRoute RoutePeers = new(ApiPrefix + "/peers");
+        private static readonly ApiRoute RouteGroups = new(ApiPrefix + "/devices/groups");
+        private static readonly ApiRoute RouteGroupsEnsure = new(ApiPrefix + "/devices/groups/ensure");
+        private static readonly ApiRoute RouteMachineTelemetry = new(ApiPrefix + "/machines/telemetry");
+        private const string PathMachineAccessPassword = ApiPrefix + "/machines/access-password";
+        private const string PathMachineAccessPasswordSet = ApiPrefix + "/machines/access-password/set";
+        private const string PathMachineAccessPreferenceRead = ApiPrefix + "/machines/access-preference";
+        private const string PathMachineAccessPreferenceWrite = ApiPrefix + "/machines/access-preference/save";
+        private const string PathServiceActionConsume = ApiPrefix + "/service-actions/consume";
+
+        private static string PathMonitorMachineSystem(string machineId) => ApiPrefix + "/monitor/systeminfo/" + Uri.EscapeDataString(machineId ?? "");
+
+        private static string PathMonitorMachineActivity(string machineId) => ApiPrefix + "/monitor/activity/" + Uri.EscapeDataString(machineId ?? "");
+
+        /// <summary>Peer ids travel as invariant numbers in the path (peers/{id}/…).</summary>
+        private static class VppPeerWire {
+            public static string PathDeletePeer(double peerId) => RoutePeers.Path + "/" + peerId.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/delete";
+
+            public static string PathTogglePeerFavorite(double peerId) => RoutePeers.Path + "/" + peerId.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/favorite";
+
+            public static bool TryParseClientPeerIdToDouble(string peerClientId, out double id) =>
+                double.TryParse(peerClientId, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out id);
+        }
+
+        // MARK: Saved devices and categories (SavedPeerEditorPage)
+
+        /// <summary>Kategorie konta (<c>GET /api/v1/devices/groups</c>).</summary>
+        public async Task<EViewApiGroupDto[]> ListGroupsAsync(CancellationToken ct = default) {
+            EViewApiGroupsResponse r = await SendAsync<NoApiRequestBody, EViewApiGroupsResponse>(
+                    HttpMethod.Get,
+                    RouteGroups.Path,
+                    authenticated: true,
+                    ct: ct)
+                .ConfigureAwait(false);
+            return r?.Groups?.ToArray() ?? Array.Empty<EViewApiGroupDto>();
+        }
+
+        /// <summary>Pobierz albo utwórz kategorię po nazwie (<c>POST /api/v1/devices/groups/ensure</c>).</summary>
+        public async Task<EViewApiGroupDto> CreateGroupAsync(string name, CancellationToken ct = default) {
+            ArgumentException.ThrowIfNullOrWhiteSpace(name);
+            EViewApiGroupResponse r = await SendAsync<EViewApiEnsureGroupRequest, EViewApiGroupResponse>(
+                    HttpMethod.Post,
+                    RouteGroupsEnsure.Path,
+                    new EViewApiEnsureGroupRequest { Name = name },
+                    authenticated: true,
+                    ct: ct)
+                .ConfigureAwait(false);
+            return r?.Group;
+        }
+
+        /// <summary>Dodaj zapisane urządzenie (PeerId 0 = dodaj).</summary>
+        public Task<EViewApiPeerDto> AddPeerAsync(string name, string machineId, string password, string groupName, string description, CancellationToken ct = default) {
+            return UpsertDeviceAsync(new EViewApiPeerUpsertRequest {
+                OwnName = name, MachineId = machineId, AccessPassword = password, GroupName = groupName, Description = description
+            }, ct);
+        }
+
+        /// <summary>Zmień zapisane urządzenie o danym id.</summary>
+        public Task<EViewApiPeerDto> UpdatePeerAsync(double id, string name, string machineId, string groupName, string description, string password, CancellationToken ct = default) {
+            return UpsertDeviceAsync(new EViewApiPeerUpsertRequest {
+                PeerId = id, OwnName = name, MachineId = machineId, AccessPassword = password, GroupName = groupName, Description = description
+            }, ct);
+        }
+
+        // MARK: APK content checks
+
+        private static bool IsApkMediaType(string mediaType) =>
+            string.Equals(mediaType, "application/vnd.android.package-archive", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(mediaType, "application/octet-stream", StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>Sniffs what was served instead of a package from the start of the body.</summary>
+        private static async Task<ApkInvalidContentKind> ThrowOnApkContentMatchWithSniff(HttpResponseMessage resp) {
+            string head;
+            try {
+                head = (await resp.Content.ReadAsStringAsync().ConfigureAwait(false)).TrimStart();
+            } catch (HttpRequestException) {
+                return ApkInvalidContentKind.Unreadable;
+            }
+            if (head.Length == 0) return ApkInvalidContentKind.Empty;
+            if (head.StartsWith("<", StringComparison.Ordinal)) return ApkInvalidContentKind.Html;
+            if (head.StartsWith("{", StringComparison.Ordinal) || head.StartsWith("[", StringComparison.Ordinal)) return ApkInvalidContentKind.Json;
+            return ApkInvalidContentKind.Text;
         }
     }
 }

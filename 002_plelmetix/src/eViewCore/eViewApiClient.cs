@@ -52,7 +52,10 @@ namespace pl.elmetix.eViewCore
 	{
 		public string MachineId { get; set; }
 		public string MachineSecret { get; set; }
-		public bool AllowWithoutPrompt { get; set; }
+		/// <summary>
+		/// Null reads the stored preference; a value saves it.
+		/// </summary>
+		public bool? AllowWithoutPrompt { get; set; }
 	}
 
 	/// <summary>
@@ -72,6 +75,10 @@ namespace pl.elmetix.eViewCore
 		public string MachineId { get; set; }
 		public string MachineSecret { get; set; }
 		public string Password { get; set; }
+		/// <summary>
+		/// True asks the server for a new password; false only reads the current one.
+		/// </summary>
+		public bool Rotate { get; set; }
 	}
 
 	public sealed class EViewApiMachineAccessPasswordResponse : IEViewApiMachineAccessResponse
@@ -103,7 +110,10 @@ namespace pl.elmetix.eViewCore
 	{
 		public string Token { get; set; }
 		public string MachineId { get; set; }
-		public int Action { get; set; }
+		/// <summary>
+		/// The SvcInteractiveProcessAction's name.
+		/// </summary>
+		public string Action { get; set; }
 	}
 
 	public sealed class EViewApiServiceActionConsumeResponse
@@ -164,5 +174,11 @@ namespace pl.elmetix.eViewCore
 	{
 		public double Id { get; set; }
 		public string Name { get; set; }
+		public EViewGroupKind Kind { get; set; }
+	}
+
+	public enum EViewGroupKind
+	{
+		Peers
 	}
 }
