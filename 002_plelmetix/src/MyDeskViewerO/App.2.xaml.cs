@@ -242,5 +242,40 @@ namespace pl.elmetix.MyDeskViewerO {
             // The alert is not awaited, so execution continues while it is shown.
             DisplayAlert(error ? "Error" : "Information", text, "OK");
         }
+
+        /// <summary>Opens the editor as a modal page; true once it saved, false when closed without saving.</summary>
+        internal static async Task<bool> EditAsync(INavigation navigation, pl.elmetix.eViewCore.EViewApiPeerDto peer) {
+            var page = new SavedPeerEditorPage(peer);
+            await navigation.PushModalAsync(page);
+            return await page._result.Task;
+        }
+
+        async Task CancelAsync() {
+            // A second tap while the page is closing does nothing.
+            if (Interlocked.Exchange(ref _closing, 1) == 1)
+                return;
+            _result.TrySetResult(false);
+            await Navigation.PopModalAsync();
+        }
+
+        Microsoft.Maui.Controls.Entry EditorEntry(string placeholder) {
+            return new Microsoft.Maui.Controls.Entry { Placeholder = placeholder, TextColor = Ink, PlaceholderColor = Muted, BackgroundColor = Microsoft.Maui.Graphics.Colors.White };
+        }
+
+        Border InputBorder(View content) {
+            return new Border { Content = content, Stroke = BorderColor, StrokeThickness = 1, Padding = new Microsoft.Maui.Thickness(8, 0), BackgroundColor = Microsoft.Maui.Graphics.Colors.White };
+        }
+
+        Microsoft.Maui.Controls.Button Button(string text) {
+            return new Microsoft.Maui.Controls.Button { Text = text, BackgroundColor = Green, TextColor = Microsoft.Maui.Graphics.Colors.White, FontAttributes = Microsoft.Maui.Controls.FontAttributes.Bold };
+        }
+
+        Microsoft.Maui.Controls.Button GhostButton(string text) {
+            return new Microsoft.Maui.Controls.Button { Text = text, BackgroundColor = Microsoft.Maui.Graphics.Colors.Transparent, TextColor = Green, BorderColor = BorderColor, BorderWidth = 1 };
+        }
+
+        Label LabelText(string text) {
+            return new Label { Text = text, TextColor = Muted, FontSize = 14 };
+        }
     }
 }

@@ -11,4 +11,11 @@ public sealed class App : Application
     public App()
     {
     }
+
+    /// <summary>The one window: MainPage inside a NavigationPage.</summary>
+    protected override Window CreateWindow(IActivationState? activationState)
+    {
+        RuntimeDebugLogging.Initialize();
+        return new Window(new NavigationPage(new MainPage()));
+    }
 }

@@ -115,6 +115,7 @@ public sealed partial class MainPage : ContentPage
         CreateDirectoryView();
         CreateSettingsView();
         ShowMode(HomeMode.Welcome);
+        ToolbarItems.Add(new ToolbarItem("Settings", null, () => ShowMode(HomeMode.Settings)));
     }
 
     #region — Local settings
@@ -165,6 +166,7 @@ public sealed partial class MainPage : ContentPage
             if (_updatingSettings) return;
             _autoRefresh = e.Value;
             Preferences.Default.Set(AutoRefreshKey, e.Value);
+            StartAutoRefresh();
         };
         _allFilter.Clicked     += (_, _) => ApplyFilter(ComputerFilter.All);
         _onlineFilter.Clicked  += (_, _) => ApplyFilter(ComputerFilter.Online);
@@ -314,6 +316,7 @@ public sealed partial class MainPage : ContentPage
         acctCol.Add(_accountShortcut);
         Grid.SetRowSpan(_accountShortcut, 2);
         bar.Add(acctCol, 4);
+        bar.Add(_debugButton, 3);
         // The bar is rebuilt on every call, so the old one is cleared first. Otherwise the tab
         // rows would stack up.
         _bottomTabs.Children.Clear();
@@ -493,6 +496,8 @@ public sealed partial class MainPage : ContentPage
             Debugger.Create(OverwriteLog: true);
 
         var response = await ViewerApi.BootstrapAsync();
+        _peers.Clear();
+        _peers.AddRange(response.Peers);
 
         if (response.Session is not null)
         {
@@ -577,6 +582,229 @@ public sealed partial class MainPage : ContentPage
     private void RefreshDebugControls()
     {
     }
+
+    #endregion
+    #region — Account, computers and guest connection
+
+    private const int AutoRefreshSeconds = 15;
+    private bool _autoRefreshRunning;
+    private Label? _toast;
+
+    /// <summary>The last toast text, as the user sees it.</summary>
+    public string ToastText => _toast?.Text ?? "";
+
+    private async Task LoginAsync()
+    {
+        string email = _email.Text?.Trim() ?? "", password = _password.Text ?? "";
+        if (email.Length == 0 || password.Length == 0)
+        {
+            SetStatus("Enter your email and password.", error: true);
+            return;
+        }
+        if (Interlocked.Exchange(ref _working, 1) == 1) return;
+        await ShowLoadingAsync(true);
+        try
+        {
+            await ViewerApi.LoginAsync(email, password);
+            _signedIn = true;
+            _password.Text = "";
+            await LoadPeersAsync();
+            ShowMode(HomeMode.Computers);
+            SetStatus("Signed in as " + email);
+        }
+        catch (Exception ex) when (ex is EViewException || ex is HttpRequestException || ex is TaskCanceledException)
+        {
+            SetStatus(ex.Message, error: true);
+        }
+        finally
+        {
+            await ShowLoadingAsync(false);
+            Interlocked.Exchange(ref _working, 0);
+        }
+    }
+
+    private async Task ConfirmAndLogoutAsync()
+    {
+        if (!await DisplayAlert("Logout", "Sign out of your eView account?", "Logout", "Cancel"))
+            return;
+        await ViewerApi.LogoutAsync();
+        _signedIn = false;
+        _peers.Clear();
+        RenderPeers();
+        ShowMode(HomeMode.Login);
+        SetStatus("Signed out");
+    }
+
+    private async Task ForgetMachineConfirmationAsync()
+    {
+        if (!await DisplayAlert("Forget machine", "Forget the remembered Machine ID?", "Forget", "Cancel"))
+            return;
+        Settings.LastRemoteId = "";
+        Preferences.Default.Remove(LastMachineKey);
+        _guestMachineId.Text = "";
+        SetStatus("Machine ID forgotten");
+    }
+
+    /// <summary>Opens a session by Machine ID; with Remember machine on, the ID is kept for the next start.</summary>
+    private async Task GuestConnectAsync()
+    {
+        string id = ScreenPreview.FormatMachineId(_guestMachineId.Text ?? "");
+        if (id.Length == 0)
+        {
+            SetStatus("Enter a Machine ID.", error: true);
+            return;
+        }
+        if (_rememberMachine)
+        {
+            Settings.LastRemoteId = id;
+            Preferences.Default.Set(LastMachineKey, id);
+        }
+        string password = _guestPassword.Text ?? "";
+        await Navigation.PushAsync(new RemotePage(new RemoteTarget(id, id, "", password, true), AppConfig.RelayHosts, AppConfig.RelayPort));
+    }
+
+    private Task OpenPeerAsync(EViewApiPeerDto peer) =>
+        Navigation.PushAsync(new RemotePage(new RemoteTarget(peer.DisplayName, peer.MachineId, peer.UserMachine, peer.AccessPassword, false), AppConfig.RelayHosts, AppConfig.RelayPort));
+
+    /// <summary>Reloads the signed-in account's computers.</summary>
+    private async Task LoadPeersAsync()
+    {
+        ViewerBootstrapResponse response = await ViewerApi.BootstrapAsync();
+        if (response.Diagnostics?.Error is { } error)
+        {
+            Debug("Peers| reload failed: " + error);
+            return;
+        }
+        _peers.Clear();
+        _peers.AddRange(response.Peers);
+        RenderPeers();
+    }
+
+    /// <summary>While Auto refresh is on, the list reloads every AutoRefreshSeconds.</summary>
+    private void StartAutoRefresh()
+    {
+        if (!_autoRefresh || _autoRefreshRunning) return;
+        _autoRefreshRunning = true;
+        Dispatcher.StartTimer(TimeSpan.FromSeconds(AutoRefreshSeconds), () =>
+        {
+            if (_autoRefresh && _signedIn) _ = LoadPeersAsync();
+            return _autoRefreshRunning = _autoRefresh;
+        });
+    }
+
+    private async Task EditPeerAsync(EViewApiPeerDto? peer)
+    {
+        if (await SavedPeerEditorPage.EditAsync(Navigation, peer!))
+            await LoadPeersAsync();
+    }
+
+    private async Task ToggleFavoriteAsync(EViewApiPeerDto peer, bool favorite)
+    {
+        try
+        {
+            eViewCore.api client = await EnrollmentContext.ApiCore();
+            EViewApiPeerFavoriteResponse saved = await client.ToggleDeviceFavoriteAsync(peer.Id, peer.MachineId, peer.UserMachine, favorite ? 1 : 0);
+            peer.Fav = saved.Fav;
+            if (_mode == HomeMode.Favorites) RenderPeers();
+        }
+        catch (Exception ex) when (ex is EViewException || ex is HttpRequestException)
+        {
+            SetStatus(ex.Message, error: true);
+        }
+    }
+
+    /// <summary>Computers grouped by category; a group's header collapses or expands it.</summary>
+    private void RenderPeerGroups(string title, IEnumerable<EViewApiPeerDto> peers, string query)
+    {
+        _peerItems.Children.Add(new Label { Text = title, TextColor = Ink, FontSize = 20, FontAttributes = FontAttributes.Bold });
+        if (_signedIn)
+            _peerItems.Children.Add(PlainButton("Add device", async () => await EditPeerAsync(null)));
+        foreach (IGrouping<string, EViewApiPeerDto> group in peers.GroupBy(p => string.IsNullOrWhiteSpace(p.GroupName) ? "Other" : p.GroupName, StringComparer.OrdinalIgnoreCase).OrderBy(g => g.Key))
+        {
+            bool collapsed = _collapsedGroups.Contains(group.Key) && query.Length == 0;
+            string name = group.Key;
+            _peerItems.Children.Add(PlainButton($"{(collapsed ? "▸" : "▾")} {name} ({group.Count()})", () =>
+            {
+                if (!_collapsedGroups.Remove(name)) _collapsedGroups.Add(name);
+                RenderPeers();
+                return Task.CompletedTask;
+            }));
+            if (collapsed) continue;
+            foreach (EViewApiPeerDto peer in group.OrderBy(p => p.DisplayName, StringComparer.OrdinalIgnoreCase))
+            {
+                var favorite = new Switch { IsToggled = peer.IsFavorite };
+                favorite.Toggled += async (_, e) => await ToggleFavoriteAsync(peer, e.Value);
+                var open = AccentButton($"{peer.DisplayName}  {peer.MachineId}  ● {peer.Status}", async () => await OpenPeerAsync(peer));
+                _peerItems.Children.Add(new VerticalStackLayout
+                {
+                    Spacing = 4,
+                    Children = { open, SettingRow("Favorite", favorite), PlainButton("Edit " + peer.DisplayName, async () => await EditPeerAsync(peer)) }
+                });
+            }
+        }
+    }
+
+    private Task ShowToastAsync(string text)
+    {
+        if (_toast == null)
+        {
+            _toast = new Label { TextColor = White, BackgroundColor = Ink, Padding = new Thickness(12, 6), HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.End, ZIndex = 90 };
+            ((Grid)Content).Children.Add(_toast);
+        }
+        _toast.Text = text;
+        return Task.CompletedTask;
+    }
+
+    private Task ShowLoadingAsync(bool loading)
+    {
+        _busyIndicator.IsVisible = loading;
+        _busyIndicator.IsRunning = loading;
+        return Task.CompletedTask;
+    }
+
+    private void Debug(string message) => Debugger.Debug(message);
+
+    private static bool Contains(object? value, string query) =>
+        value?.ToString()?.Contains(query, StringComparison.OrdinalIgnoreCase) == true;
+
+    private static int NextTabIndex(Grid bar) => bar.Children.Count;
+
+    private static View Sized(View view, double size)
+    {
+        view.WidthRequest = size;
+        view.HeightRequest = size;
+        return view;
+    }
+
+    private static Label SectionTitle(string text) => new() { Text = text, TextColor = Muted, FontSize = 13, FontAttributes = FontAttributes.Bold, Margin = new Thickness(0, 8, 0, 0) };
+
+    /// <summary>A field goes under its label; a switch sits to the right of it.</summary>
+    private static View SettingRow(string label, View control)
+    {
+        var caption = new Label { Text = label, TextColor = control is Entry ? Muted : Ink, FontSize = control is Entry ? 14 : 15, VerticalOptions = LayoutOptions.Center };
+        if (control is Entry)
+            return new VerticalStackLayout { Spacing = 6, Children = { caption, control } };
+        var row = new Grid { ColumnDefinitions = { new ColumnDefinition { Width = GridLength.Star }, new ColumnDefinition { Width = GridLength.Auto } }, ColumnSpacing = 10 };
+        row.Add(caption, 0, 0);
+        row.Add(control, 1, 0);
+        return row;
+    }
+
+    private static Button AccentButton(string text, Func<Task>? clicked = null)
+    {
+        var button = new Button { Text = text, BackgroundColor = Accent, TextColor = White, FontAttributes = FontAttributes.Bold, CornerRadius = 8 };
+        if (clicked != null) button.Clicked += async (_, _) => await clicked();
+        return button;
+    }
+
+    private static Button PlainButton(string text, Func<Task>? clicked = null)
+    {
+        var button = new Button { Text = text, BackgroundColor = White, TextColor = AccentDark, BorderColor = BorderColor, BorderWidth = 1, CornerRadius = 8 };
+        if (clicked != null) button.Clicked += async (_, _) => await clicked();
+        return button;
+    }
+
+    private static Button FilterButton(string text) => new() { Text = text, CornerRadius = 8, BorderWidth = 1 };
 
     #endregion
 }

@@ -17,9 +17,13 @@ public sealed partial class RemotePage
             _pointerMoved = false;
             return;
         }
+        // px, py are 0..1 of the remote screen; the touch mapped onto it is where clicks and
+        // drag moves land.
+        _lastX = (int)(px * Math.Max(0, _service.RemoteW - 1));
+        _lastY = (int)(py * Math.Max(0, _service.RemoteH - 1));
         switch (kind)
         {
-            case CanvasTouchKind.Down:
+            case CanvasTouchKind.Pressed:
                 _pointerPressed = true;
                 _pointerDragging = false;
                 _pointerMoved = false;
@@ -33,11 +37,11 @@ public sealed partial class RemotePage
                 // Zero lets the first move after a drag starts pass the 25 ms throttle at once.
                 _lastPointerMoveAt = 0;
                 break;
-            case CanvasTouchKind.Move:
+            case CanvasTouchKind.Moved:
                 if (_pointerPressed)
                 {
-                    float dx = px - _pointerStartCanvasX;
-                    float dy = py - _pointerStartCanvasY;
+                    float dx = (px - _pointerStartCanvasX) * _service.RemoteW;
+                    float dy = (py - _pointerStartCanvasY) * _service.RemoteH;
                     // The squared distance is compared with 18² = 324. For example, dx 12 and dy
                     // 14 give 144 + 196 = 340, which counts as moved.
                     if (!_pointerMoved && dx * dx + dy * dy >= GestureMoveThresholdCanvasPixels * GestureMoveThresholdCanvasPixels)
@@ -63,7 +67,7 @@ public sealed partial class RemotePage
                     }
                 }
                 break;
-            case CanvasTouchKind.Up:
+            case CanvasTouchKind.Released:
                 // The state is copied before the fields are reset, because the queued lambda runs
                 // later and must see the gesture as it ended.
                 bool wasDragging = _pointerDragging;
@@ -96,7 +100,7 @@ public sealed partial class RemotePage
                     }
                 }, wasDragging ? "puszczenie przeciągania" : "klik");
                 break;
-            case CanvasTouchKind.Cancel:
+            case CanvasTouchKind.Cancelled:
                 _pointerPressed = false;
                 _pointerDragging = false;
                 _pointerMoved = false;

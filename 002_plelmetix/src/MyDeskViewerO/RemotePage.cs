@@ -865,4 +865,181 @@ public sealed partial class RemotePage : ContentPage
             MainThread.BeginInvokeOnMainThread(() => HandleStatus("Nie udało się odczytać kafla: " + ex.Message));
         }
     }
+
+    private Label? _statusLabel;
+
+    /// <summary>The last status or toast text shown over the screen.</summary>
+    public string StatusText => _statusLabel?.Text ?? "";
+
+    public SessionCanvas Canvas => _canvas;
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        _ = OpenSessionAsync();
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        _ = _service.CloseAsync(true, null);
+    }
+
+    /// <summary>Opens the session with the target through the relay; a failure ends it on screen.</summary>
+    private async Task OpenSessionAsync()
+    {
+        if (Interlocked.Exchange(ref _opening, 1) == 1) return;
+        try
+        {
+            Interlocked.Exchange(ref _closing, 0);
+            _canvas.LongPressMilliseconds = LongPressRightClickMilliseconds;
+            HandleStatus("Connecting to " + (_target.Name ?? _target.MachineId) + "…");
+            await _service.ConnectAsync(_host, _port, _target.MachineId, _target.Password, _target.IsGuest);
+        }
+        catch (Exception ex) when (ex is IOException || ex is SocketException || ex is OperationCanceledException || ex is InvalidOperationException)
+        {
+            Dispatcher.Dispatch(() =>
+            {
+                Toast("Connection failed: " + ex.Message);
+                ShowSessionEnded(ex.Message);
+            });
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _opening, 0);
+        }
+    }
+
+    private Button Action(string text, EventHandler clicked)
+    {
+        var button = new Button { Text = text, BackgroundColor = AppConfig.Theme.Primary, TextColor = Colors.White, FontAttributes = FontAttributes.Bold };
+        button.Clicked += clicked;
+        return button;
+    }
+
+    private Button CloseKeyboardButton(EventHandler clicked)
+    {
+        var button = new SwitchButton { ImageSource = ConfiguredSvgButtonFactory.Button7ImageSource, Text = "⌨", BackgroundColor = Color.FromRgb(0xFF, 0xF5, 0xF5) };
+        button.Clicked += clicked;
+        return button;
+    }
+
+    /// <summary>An empty button that fills a cell of the tap strip.</summary>
+    private Button SwNeutralButton() => new SwitchButton { BackgroundColor = Colors.Transparent, BorderWidth = 0 };
+
+    /// <summary>A short message over the screen.</summary>
+    private void Toast(string text)
+    {
+        if (_statusLabel == null)
+        {
+            _statusLabel = new Label { TextColor = Colors.White, BackgroundColor = Color.FromRgba(0, 0, 0, 0.6), Padding = new Thickness(8, 4), HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Start, ZIndex = 90 };
+            ((Grid)Content).Children.Add(_statusLabel);
+        }
+        _statusLabel.Text = text;
+    }
+
+    /// <summary>Shows the session's state; once the service is no longer connected the session has ended.</summary>
+    private void HandleStatus(string status)
+    {
+        Dispatcher.Dispatch(() =>
+        {
+            Toast(status);
+            if (!_service.IsConnected && Interlocked.CompareExchange(ref _opening, 0, 0) == 0)
+                ShowSessionEnded(status);
+        });
+    }
+
+    private void HandleFrameImage(byte[] image)
+    {
+        _canvas.SetImageFrame(image);
+        HandleStatus("Live");
+    }
+
+    private void HandleRawFrame(int w, int h, byte[] bgra)
+    {
+        _canvas.SetRawBgraFrame(w, h, bgra);
+        HandleStatus("Live");
+    }
+
+    /// <summary>Asks the user for the session password; null when cancelled.</summary>
+    private async Task<string?> RequestMachinePasswordPartAsync(RemoteTarget target, string part)
+    {
+        if (Interlocked.Exchange(ref _passwordBusy, 1) == 1) return null;
+        try
+        {
+            return await DisplayPromptAsync(target.Name ?? target.MachineId, part, "OK", "Cancel");
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _passwordBusy, 0);
+        }
+    }
+
+    /// <summary>Keys go through the keyboard queue, so they stay in order with typed text.</summary>
+    private Task SendRemoteKeyWhenKeyboardReadyAsync(string key, Func<Task> send)
+    {
+        QueueKeyboardInput(send, key);
+        lock (_keyboardQueueLock) return _keyboardSendTail;
+    }
+
+    private Task QueuePointerInputAsync(Func<Task> operation, string actionName)
+    {
+        QueuePointerInput(operation, actionName);
+        lock (_pointerQueueLock) return _pointerSendTail;
+    }
+
+    private async Task ToggleKeyboardAsync()
+    {
+        if (_keyboardActive)
+        {
+            HideKeyboard();
+            return;
+        }
+        ResetKeyboardCapture();
+        _keyboardCapture.Focus();
+        _keyboardActive = true;
+        await _service.SetKeyboardActiveAsync(true);
+        UpdateKeyboardButton();
+        Toast(Locale.T("keyboard_on"));
+    }
+
+    private async Task CloseRemoteSessionAsync(bool sendBye, bool showStoppedIndicator)
+    {
+        if (Interlocked.Exchange(ref _closing, 1) == 1) return;
+        await _service.CloseAsync(sendBye, null);
+        if (showStoppedIndicator)
+            ShowSessionEnded(Locale.T("disconnect"));
+    }
+
+    private Task HideSessionEndedToolbarAsync()
+    {
+        _sessionEndOverlay.IsVisible = false;
+        _toolsPanel.IsVisible = true;
+        foreach (Button button in new[] { _refresh, _rightClick, _enter, _escape, _tab, _backspace, _keyboard, _fit, _pan, _zoomIn, _zoomOut })
+            button.IsEnabled = true;
+        Interlocked.Exchange(ref _sessionEnded, 0);
+        UpdatePresentation();
+        return Task.CompletedTask;
+    }
+
+    private async Task ReconnectSessionAsync()
+    {
+        if (Interlocked.Exchange(ref _reconnectBusy, 1) == 1) return;
+        try
+        {
+            _canvas.ClearFrame();
+            await OpenSessionAsync();
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _reconnectBusy, 0);
+        }
+    }
+
+    private Task NavigateToTargetListOnUiAsync() => MainThread.InvokeOnMainThreadAsync(async () =>
+    {
+        await CloseRemoteSessionAsync(sendBye: true, showStoppedIndicator: false);
+        if (Navigation.NavigationStack.Contains(this))
+            await Navigation.PopAsync();
+    });
 }

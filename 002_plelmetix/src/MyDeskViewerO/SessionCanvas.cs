@@ -50,7 +50,7 @@ public sealed partial class SessionCanvas : ContentView
     bool _keyboardViewportActive;
     float _bottomInsetPx;
 
-    public bool PanMode => _panMode;
+    public bool PanMode { get => _panMode; set => SetPanMode(value); }
     bool _panMode;
     long _panPointerId = -1;
     SKPoint _panLastPoint;
@@ -348,8 +348,9 @@ public sealed partial class SessionCanvas : ContentView
             return;
         }
 
-        // A press alone is not forwarded; a single finger reports Drag on move and Up on release.
-        // Once a second finger lands, forwarding stays off until every finger has lifted.
+        // A single finger reports Pressed, Moved and Released, and a press held still for
+        // LongPressMilliseconds raises LongPressHandler. Once a second finger lands, forwarding
+        // stays off until every finger has lifted.
         switch (e.ActionType)
         {
             case SKTouchAction.Entered:
@@ -357,8 +358,15 @@ public sealed partial class SessionCanvas : ContentView
                 _touches[e.Id] = e.Location;
                 if (_touches.Count >= 2)
                 {
+                    _longPressId++;
                     StartPinch();
                     _suppressRemoteTouch = true;
+                    e.Handled = true;
+                }
+                else if (!_suppressRemoteTouch)
+                {
+                    OnTouch?.Invoke(nx, ny, CanvasTouchKind.Pressed);
+                    StartLongPress(e.Location, (int)(nx * (w - 1)), (int)(ny * (h - 1)));
                     e.Handled = true;
                 }
                 break;
@@ -375,7 +383,9 @@ public sealed partial class SessionCanvas : ContentView
                 else
                 {
                     _touches[e.Id] = e.Location;
-                    OnTouch?.Invoke(nx, ny, CanvasTouchKind.Drag);
+                    if (SKPoint.Distance(e.Location, _longPressAt) > LongPressSlopPixels)
+                        _longPressId++;
+                    OnTouch?.Invoke(nx, ny, CanvasTouchKind.Moved);
                     e.Handled = true;
                 }
                 break;
@@ -395,13 +405,16 @@ public sealed partial class SessionCanvas : ContentView
                 }
                 else
                 {
-                    OnTouch?.Invoke(nx, ny, CanvasTouchKind.Up);
+                    // After a long press the release is a cancel, so it is no left click too.
+                    OnTouch?.Invoke(nx, ny, _longPressFired ? CanvasTouchKind.Cancelled : CanvasTouchKind.Released);
                     e.Handled = true;
                 }
+                _longPressId++;
                 break;
             case SKTouchAction.Cancelled:
             case SKTouchAction.Exited:
                 _touches.Remove(e.Id);
+                _longPressId++;
                 if (_pinchInProgress)
                 {
                     if (_touches.Count < 2)
@@ -414,7 +427,7 @@ public sealed partial class SessionCanvas : ContentView
                 }
                 else
                 {
-                    OnTouch?.Invoke(nx, ny, CanvasTouchKind.Cancel);
+                    OnTouch?.Invoke(nx, ny, CanvasTouchKind.Cancelled);
                 }
                 break;
         }
@@ -458,6 +471,126 @@ public sealed partial class SessionCanvas : ContentView
         // ZoomChanged fires once on the first painted frame so listeners start with the current
         // zoom.
         if (!_zoomInitialized) { _zoomInitialized = true; ZoomChanged?.Invoke(_zoom, PanMode); }
+    }
+
+    public Action<float, float, CanvasTouchKind> TouchHandler { set => OnTouch += value; }
+    public Action<float, bool> ZoomChangedHandler { set => ZoomChanged += value; }
+    /// <summary>Called with the remote position of a press held still for LongPressMilliseconds.</summary>
+    public Action<int, int>? LongPressHandler { get; set; }
+    public int LongPressMilliseconds { get; set; } = 650;
+    const float LongPressSlopPixels = 18f;
+    int _longPressId;
+    bool _longPressFired;
+    SKPoint _longPressAt;
+
+    public float DisplayZoom => _zoom;
+    public bool IsAtFit => Math.Abs(_zoom - 1f) < 0.01f && _panXpx == 0 && _panYpx == 0;
+
+    /// <summary>The surface the host draws into (stand-in on this machine).</summary>
+    public SKCanvasView Surface => _view;
+
+    public void FitDisplay() => ResetZoom();
+
+    public void ZoomInCentered() => ZoomBy(1.25f);
+
+    public void ZoomOutCentered() => ZoomBy(0.8f);
+
+    void StartLongPress(SKPoint at, int remoteX, int remoteY)
+    {
+        int id = ++_longPressId;
+        _longPressFired = false;
+        _longPressAt = at;
+        Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(LongPressMilliseconds), () =>
+        {
+            if (id != _longPressId || _touches.Count != 1) return;
+            _longPressFired = true;
+            LongPressHandler?.Invoke(remoteX, remoteY);
+        });
+    }
+
+    /// <summary>Keeps the zoomed frame covering the surface: pan is at most half the overhang.</summary>
+    void ClampPan()
+    {
+        float dispW = _w * _lastScale * _zoom, dispH = _h * _lastScale * _zoom;
+        float maxX = Math.Max(0f, (dispW - _lastInfoW) / 2f);
+        float maxY = Math.Max(0f, (dispH - (_lastInfoH - _bottomInsetPx)) / 2f);
+        _panXpx = Math.Clamp(_panXpx, -maxX, maxX);
+        _panYpx = Math.Clamp(_panYpx, -maxY - _bottomInsetPx / 2f, maxY);
+    }
+
+    (float Distance, SKPoint Center) Fingers()
+    {
+        using var points = _touches.Values.Take(2).GetEnumerator();
+        points.MoveNext(); SKPoint a = points.Current;
+        points.MoveNext(); SKPoint b = points.Current;
+        return (SKPoint.Distance(a, b), new SKPoint((a.X + b.X) / 2f, (a.Y + b.Y) / 2f));
+    }
+
+    void StartPinch()
+    {
+        (_pinchStartDist, _pinchStartCenter) = Fingers();
+        _pinchStartZoom = _zoom;
+        _pinchStartPanX = _panXpx;
+        _pinchStartPanY = _panYpx;
+        _pinchInProgress = _pinchStartDist > 0;
+    }
+
+    /// <summary>Zoom follows the finger spread (softened by PinchPower); the view follows their centre.</summary>
+    void UpdatePinch()
+    {
+        (float dist, SKPoint center) = Fingers();
+        if (_pinchStartDist <= 0) return;
+        _zoom = Math.Clamp(_pinchStartZoom * MathF.Pow(dist / _pinchStartDist, PinchPower), ZoomMin, ZoomMax);
+        _panXpx = _pinchStartPanX + center.X - _pinchStartCenter.X;
+        _panYpx = _pinchStartPanY + center.Y - _pinchStartCenter.Y;
+        ClampPan();
+        ZoomChanged?.Invoke(_zoom, PanMode);
+        RequestSurfaceInvalidation();
+    }
+
+    void EndPinch()
+    {
+        _pinchInProgress = false;
+        if (_zoom <= 1.05f) ResetZoom();
+        else { _panMode = true; ZoomChanged?.Invoke(_zoom, PanMode); }
+    }
+
+    public sealed record DecodedTile(int X, int Y, SKBitmap Bitmap);
+
+    /// <summary>
+    /// A tile's pixels: format 0 is an encoded image (PNG/JPEG), format 1 raw BGRA of w×h.
+    /// payload starts with the three header bytes.
+    /// </summary>
+    public DecodedTile DecodeTile(int x, int y, int w, int h, byte[] payload, byte format, byte reserved, bool last)
+    {
+        SKBitmap bitmap;
+        if (format == 1)
+        {
+            if (w < 1 || h < 1 || (long)w * h * 4 != payload.Length - 3)
+                throw new InvalidOperationException("Raw tile size mismatch " + w + "x" + h);
+            bitmap = new SKBitmap(w, h, SKColorType.Bgra8888, SKAlphaType.Premul);
+            Marshal.Copy(payload, 3, bitmap.GetPixels(), payload.Length - 3);
+        }
+        else
+        {
+            bitmap = SKBitmap.Decode(payload.AsSpan(3)) ?? throw new InvalidOperationException("Tile could not be decoded");
+        }
+        return new DecodedTile(x, y, bitmap);
+    }
+
+    /// <summary>Draws the tile into the retained frame; a tile before the first full frame is dropped.</summary>
+    public void ApplyTile(DecodedTile tile)
+    {
+        lock (_lock)
+        {
+            if (_frame != null)
+            {
+                using var canvas = new SKCanvas(_frame);
+                canvas.DrawBitmap(tile.Bitmap, tile.X, tile.Y);
+            }
+        }
+        tile.Bitmap.Dispose();
+        RequestSurfaceInvalidation();
     }
 
     public void Dispose()

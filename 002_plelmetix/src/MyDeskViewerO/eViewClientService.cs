@@ -16,6 +16,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Maui.Devices;
+using elmetix;
 using pl.elmetix.eViewCore;
 using SkiaSharp;
 
@@ -166,7 +167,7 @@ public sealed partial class eViewClientService
     private int _pendingTargetId;
     private string? _pendingTargetDeviceId;
     private int _connectFallbackSent;
-    private int _sessionRouteMode = (int)SessionRouteMode.Unknown;
+    private int _sessionRouteMode = (int)SessionRouteMode.Pending;
     private int _relayRouteRequestSent;
     private int _directRouteLockSent;
     private int _directRouteProven;
@@ -518,11 +519,369 @@ public sealed partial class eViewClientService
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         get;
+        private set;
     }
     public string SecurityStatusShort
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         get;
+        private set;
+    }
+
+    // Relay protocol (README, "The relay protocol"): UTF-8 text lines; binary packets travel as
+    // "ADMINBIN <base64>" lines, their first byte being the packet type.
+    private const byte PacketCaptureChunk = 70;
+    private const byte PacketTileChunk = 71;
+    private SessionRouteMode _route = SessionRouteMode.Pending;
+    private Task? _receiveTask;
+    private int _passwordAttempts;
+    private string _passwordPrompt = "Session password";
+    private int _closedByUs;
+    private bool _debugEnabled => RuntimeDebugLogging.Enabled;
+
+    public Action<string> StatusHandler { set => OnStatus += value; }
+    public Action<string> SessionClosedHandler { set => OnSessionClosed += value; }
+    public Action<string> TransportDisconnectedHandler { set => OnDisconnected += value; }
+    public Action<int> AcceptedHandler { set => OnSessionAccepted += value; }
+    public Action<byte[]> FrameImageHandler { set => OnFrameImage += value; }
+    public Action<int, int, byte[]> RawFrameHandler { set => OnRawBgraFrame += value; }
+    public Action<int, int, int, int, byte[]> TileHandler { set => OnTileImage += value; }
+    /// <summary>Asked for the session password with a prompt text; null cancels.</summary>
+    public Func<string, Task<string?>> PasswordHandler
+    {
+        set => OnMachinePasswordRequired += async () =>
+        {
+            string? password = await value(_passwordPrompt).ConfigureAwait(false);
+            if (password == null)
+                await CloseAsync(true, "Password not given").ConfigureAwait(false);
+            else
+                await SendLineAsync("PASS " + password).ConfigureAwait(false);
+        };
+    }
+    /// <summary>Told when the remote keyboard input state changes.</summary>
+    public Action<bool>? KeyboardStateHandler { get; set; }
+
+    public sealed record DebugState(bool DebugEnabled, string LogPath);
+
+    public DebugState GetDebug() => new(_debugEnabled, RuntimeDebugLogging.LocalLogPath);
+
+    public void ToggleDebug() => RuntimeDebugLogging.SetEnabled(!RuntimeDebugLogging.Enabled);
+
+    private void Log(string line)
+    {
+        if (_debugEnabled)
+            RuntimeDebugLogging.LogLocal("session", line);
+    }
+
+    /// <summary>
+    /// Connects to the relay (first reachable host of the list), TLS first and plain after, then
+    /// asks for the target machine. Password and acceptance arrive through the events.
+    /// </summary>
+    public async Task ConnectAsync(string relayHosts, int port, string targetMachineId, string? password, bool guest, CancellationToken ct = default)
+    {
+        await CloseAsync(false, null).ConfigureAwait(false);
+        _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        _closedByUs = 0;
+        _passwordAttempts = 0;
+        _guestControlClient = guest;
+        _guestAccessPassword = string.IsNullOrEmpty(password) ? null : password;
+        _pendingTargetDeviceId = targetMachineId;
+        _route = SessionRouteMode.Pending;
+        CurrentSid = 0;
+        _captureAsm.Clear();
+        _tileAsm.Clear();
+
+        SecureTransportConnection? secure = await SecureTransport.TryConnectAsync(relayHosts, port, _cts.Token).ConfigureAwait(false);
+        if (secure != null)
+        {
+            (_tcp, _networkStream, _sslStream, _stream) = (secure.Tcp, secure.NetworkStream, secure.SslStream, secure.Stream);
+            _controlEncrypted = SecureTransportConnection.Encrypted;
+        }
+        else
+        {
+            _tcp = await EViewServerFailover.ConnectAsync(relayHosts, port, _cts.Token).ConfigureAwait(false);
+            _networkStream = _tcp.GetStream();
+            _sslStream = null;
+            _stream = _networkStream;
+            _controlEncrypted = false;
+        }
+        SecurityStatusShort = _controlEncrypted ? "TLS" : "plain";
+        _reader = new StreamReader(_stream, new System.Text.UTF8Encoding(false));
+        _writer = new StreamWriter(_stream, new System.Text.UTF8Encoding(false)) { NewLine = "\n", AutoFlush = true };
+        IsConnected = true;
+        Touch();
+        OnStatus?.Invoke("Connected to relay (" + SecurityStatusShort + ")");
+        await SendLineAsync("HELLO viewer " + PhoneMachineId.Current).ConfigureAwait(false);
+        await SendLineAsync("CONNECT " + targetMachineId).ConfigureAwait(false);
+        CancellationToken token = _cts.Token;
+        _receiveTask = Task.Run(() => ReceiveLoopAsync(token));
+    }
+
+    private async Task SendLineAsync(string line)
+    {
+        StreamWriter? writer = _writer;
+        if (writer == null) throw new InvalidOperationException("Not connected");
+        if (!await _sendLock.WaitAsync(SendTimeoutMs).ConfigureAwait(false))
+            throw new TimeoutException("Send timed out");
+        try
+        {
+            await writer.WriteLineAsync(line).ConfigureAwait(false);
+        }
+        finally
+        {
+            _sendLock.Release();
+        }
+    }
+
+    private Task SendPacketAsync(byte type, params byte[] payload)
+    {
+        var packet = new byte[1 + payload.Length];
+        packet[0] = type;
+        payload.CopyTo(packet, 1);
+        return SendLineAsync(RemoteAdminProtocol.ReliableRelayCommand + " " + Convert.ToBase64String(packet));
+    }
+
+    private static byte[] Ints(params int[] values)
+    {
+        var bytes = new byte[values.Length * 4];
+        for (int i = 0; i < values.Length; i++)
+            BinaryPrimitives.WriteInt32LittleEndian(bytes.AsSpan(i * 4), values[i]);
+        return bytes;
+    }
+
+    private async Task ReceiveLoopAsync(CancellationToken ct)
+    {
+        string reason = "Transport closed";
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                string? line = await _reader!.ReadLineAsync(ct).ConfigureAwait(false);
+                if (line == null)
+                    break;
+                Touch();
+                string[] parts = line.Split(' ', 2);
+                string arg = parts.Length > 1 ? parts[1] : "";
+                switch (parts[0])
+                {
+                    case "WELCOME":
+                        MyId = int.TryParse(arg, out int id) ? id : 0;
+                        OnHello?.Invoke(MyId, 0);
+                        break;
+                    case "PEER":
+                        var peer = new PeerInfoDto();
+                        foreach (string pair in arg.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                        {
+                            string[] kv = pair.Split('=', 2);
+                            string value = kv.Length > 1 ? Uri.UnescapeDataString(kv[1]) : "";
+                            switch (kv[0])
+                            {
+                                case "id": peer.Id = int.TryParse(value, out int pid) ? pid : 0; break;
+                                case "role": peer.Role = value; break;
+                                case "name": peer.Name = value; break;
+                                case "device": peer.DeviceId = value; break;
+                                case "screen": ParseScreen(value, peer); break;
+                            }
+                        }
+                        _peerDeviceIds[peer.Id] = peer.DeviceId;
+                        _pendingTargetId = peer.Id;
+                        (RemoteW, RemoteH) = (peer.ScreenW, peer.ScreenH);
+                        OnStatus?.Invoke("Found " + (peer.Name ?? peer.DeviceId));
+                        break;
+                    case "PASSWORD":
+                        // The relay asks again after a wrong password ("PASSWORD wrong") and closes
+                        // the session after too many.
+                        _passwordPrompt = arg == "wrong" ? "Wrong password, try again" : "Session password";
+                        if (_passwordAttempts++ == 0 && _guestAccessPassword != null)
+                            await SendLineAsync("PASS " + _guestAccessPassword).ConfigureAwait(false);
+                        else if (OnMachinePasswordRequired != null)
+                            _ = OnMachinePasswordRequired.Invoke();
+                        else
+                            await CloseAsync(true, "Password required").ConfigureAwait(false);
+                        break;
+                    case "ACCEPT":
+                        CurrentSid = int.TryParse(arg, out int sid) ? sid : 0;
+                        _route = SessionRouteMode.Relay;
+                        Log("accepted sid=" + CurrentSid + " route=" + _route);
+                        OnSessionAccepted?.Invoke(CurrentSid);
+                        break;
+                    case "ADMINBIN":
+                        HandlePacket(Convert.FromBase64String(arg));
+                        break;
+                    case "ERROR":
+                        OnStatus?.Invoke(arg);
+                        break;
+                    case "CLOSE":
+                        reason = arg.Length > 0 ? arg : "Session closed";
+                        Interlocked.Exchange(ref _closedByUs, 1);
+                        Cleanup();
+                        OnSessionClosed?.Invoke(reason);
+                        return;
+                }
+            }
+        }
+        catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is OperationCanceledException || ex is FormatException)
+        {
+            reason = "Transport lost: " + ex.Message;
+        }
+        bool expected = Interlocked.Exchange(ref _closedByUs, 1) == 1;
+        Cleanup();
+        if (!expected)
+            OnDisconnected?.Invoke(reason);
+    }
+
+    private void HandlePacket(byte[] p)
+    {
+        int I(int at) => BinaryPrimitives.ReadInt32LittleEndian(p.AsSpan(at, 4));
+        switch (p.Length > 0 ? p[0] : 0)
+        {
+            case PacketTileChunk when p.Length > 37:
+                // [71][tileKey][x][y][w][h][totalLen][chunkSize][chunkIndex][chunkCount][bytes]
+                HandleTileChunk(I(1), I(5), I(9), I(13), I(17), I(21), I(25), I(29), I(33), p, 37, p.Length - 37);
+                break;
+            case PacketCaptureChunk when p.Length > 30:
+                // [70][seq][kind][w][h][totalLen][chunkSize][chunkIndex][chunkCount][bytes]
+                HandleCaptureChunk(I(1), p[5], I(6), I(10), I(14), I(18), I(22), I(26), p, 30, p.Length - 30);
+                break;
+        }
+    }
+
+    /// <summary>
+    /// One chunk of a full capture: [seq][kind: 0 encoded image, 1 raw BGRA][w][h][totalLen]
+    /// [chunkSize][chunkIndex][chunkCount][bytes].
+    /// </summary>
+    private void HandleCaptureChunk(int seq, byte kind, int w, int h, int totalLen, int chunkSize, int chunkIndex, int chunkCount, byte[] data, int offset, int len)
+    {
+        if (totalLen <= 0 || totalLen > MaxCaptureAssemblyBytes || chunkSize <= 0 || chunkCount <= 0 || chunkCount > MaxCaptureChunkCount)
+            return;
+        if (w <= 0 || h <= 0 || w > MaxFrameDimension || h > MaxFrameDimension || (kind == 1 && (long)w * h * 4 > MaxDecodedFrameBytes))
+            return;
+        if (!_captureAsm.TryGetValue(seq, out CaptureAssembly? a))
+        {
+            TrimPendingCaptureAssemblies(totalLen);
+            a = new CaptureAssembly
+            {
+                CaptureKind = kind, W = w, H = h, TotalLen = totalLen, ChunkSize = chunkSize, ChunkCount = chunkCount,
+                Buf = new byte[totalLen], Got = new bool[chunkCount], CreatedTick = Environment.TickCount64
+            };
+            _captureAsm[seq] = a;
+        }
+        if (chunkIndex < 0 || chunkIndex >= a.ChunkCount)
+            return;
+        long off = (long)chunkIndex * a.ChunkSize;
+        int n = (int)Math.Min(len, a.TotalLen - off);
+        if (n <= 0)
+            return;
+        if (!a.Got![chunkIndex])
+        {
+            a.Got[chunkIndex] = true;
+            a.GotCount++;
+            Array.Copy(data, offset, a.Buf!, (int)off, n);
+        }
+        a.LastTick = Environment.TickCount64;
+        if (a.GotCount < a.ChunkCount)
+            return;
+        _captureAsm.Remove(seq);
+        RecordAdaptiveAssembly(a.CreatedTick);
+        Interlocked.Increment(ref _adaptiveWindowCompletedFrames);
+        Interlocked.Add(ref _adaptiveWindowBytes, a.Buf!.Length);
+        (RemoteW, RemoteH) = (a.W, a.H);
+        MarkFrame();
+        if (a.CaptureKind == 1)
+        {
+            _rawFrame = a.Buf;
+            (_rawW, _rawH) = (a.W, a.H);
+            OnRawBgraFrame?.Invoke(a.W, a.H, a.Buf);
+        }
+        else
+        {
+            OnFrameImage?.Invoke(a.Buf);
+        }
+        _lastAppliedCaptureSequence = seq;
+        _lastCaptureAckSentSequence = seq;
+        _lastCaptureAckSentTick = Environment.TickCount64;
+        _ = SendPacketAsync(PacketCaptureAck, Ints(seq)).ContinueWith(t => Log("capture ack failed: " + t.Exception?.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
+    }
+
+    /// <summary>A completed tile goes to the page only while its session is current.</summary>
+    private Task ApplyTileImageAsync(int x, int y, int w, int h, byte[] bytes, int sid, string from, int attempt)
+    {
+        if (sid != CurrentSid || CurrentSid == 0)
+            return Task.CompletedTask;
+        MarkFrame();
+        Log($"tile {x},{y} {w}x{h} from {from} attempt {attempt}");
+        OnTileImage?.Invoke(x, y, w, h, bytes);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Asks for the whole screen (full) or for what changed since the last update.</summary>
+    public Task RequestFrameAsync(bool full) => IsConnected ? SendPacketAsync(PacketCaptureForceFull, (byte)(full ? 1 : 0), 0) : Task.CompletedTask;
+
+    /// <summary>
+    /// Asks the relay for the next change of the screen; with wait it answers once something
+    /// changes, without it at once.
+    /// </summary>
+    public Task PollQueue(bool wait = true) => IsConnected ? SendPacketAsync(PacketCaptureForceFull, 0, (byte)(wait ? 1 : 0)) : Task.CompletedTask;
+
+    /// <summary>
+    /// Moves the remote pointer to x,y with the given button mask (1 left, 2 right); a change of
+    /// the mask presses or releases. wheel scrolls.
+    /// </summary>
+    public Task SendPointerAsync(int x, int y, int buttons, bool dragStart = false, int wheel = 0)
+    {
+        Log($"pointer {x},{y} buttons={buttons} dragStart={dragStart} wheel={wheel}");
+        if (wheel != 0)
+            return SendPacketAsync(RemoteAdminProtocol.MouseWheelPacketType, Ints(x, y, wheel));
+        return SendPacketAsync(RemoteAdminProtocol.MouseButtonPacketType, [.. Ints(x, y), (byte)buttons, (byte)(dragStart ? 1 : 0)]);
+    }
+
+    public async Task RightClickAsync(int x, int y)
+    {
+        await SendPacketAsync(RemoteAdminProtocol.MouseMovePacketType, Ints(x, y)).ConfigureAwait(false);
+        await SendPointerAsync(x, y, 2).ConfigureAwait(false);
+        await SendPointerAsync(x, y, 0).ConfigureAwait(false);
+    }
+
+    public Task SendKeyCodeAsync(byte virtualKey) => SendPacketAsync(RemoteAdminProtocol.KeyPacketType, virtualKey, 1);
+
+    public Task SendBackspaceAsync(int count = 1) => SendPacketAsync(RemoteAdminProtocol.KeyPacketType, (byte)AppConfig.Keyboard.Backspace, (byte)Math.Clamp(count, 1, 255));
+
+    public Task SendTextAsync(string text) => string.IsNullOrEmpty(text) ? Task.CompletedTask : SendPacketAsync(RemoteAdminProtocol.TextPacketType, System.Text.Encoding.UTF8.GetBytes(text));
+
+    /// <summary>The phone keyboard's state is local: it is reported back through KeyboardStateHandler.</summary>
+    public Task SetKeyboardActiveAsync(bool active)
+    {
+        KeyboardStateHandler?.Invoke(active);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Ends the session; with bye the relay is told first.</summary>
+    public async Task CloseAsync(bool sendBye, string? reason)
+    {
+        if (_writer == null)
+            return;
+        Interlocked.Exchange(ref _closedByUs, 1);
+        if (sendBye)
+        {
+            try { await SendLineAsync("BYE").ConfigureAwait(false); } catch (IOException) { } catch (ObjectDisposedException) { } catch (TimeoutException) { }
+        }
+        Cleanup();
+        if (reason != null)
+            OnSessionClosed?.Invoke(reason);
+    }
+
+    private void Cleanup()
+    {
+        IsConnected = false;
+        try { _cts?.Cancel(); } catch (ObjectDisposedException) { }
+        try { _stream?.Dispose(); } catch (IOException) { }
+        try { _tcp?.Dispose(); } catch (SocketException) { }
+        _writer = null;
+        _reader = null;
+        _stream = null;
+        _sslStream = null;
+        _networkStream = null;
+        _tcp = null;
     }
 
     public sealed class PeerInfoDto
