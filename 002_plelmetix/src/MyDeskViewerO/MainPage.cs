@@ -227,6 +227,9 @@ public sealed partial class MainPage : ContentPage
         _peerItems.Spacing = 10;
         _computerView.Children.Add(new Label { Text = "Computers list", TextColor = Ink, FontSize = 34, FontAttributes = FontAttributes.Bold });
         _computerView.Children.Add(_peerSearch);
+        _filterBar.Add(_allFilter, 0);
+        _filterBar.Add(_onlineFilter, 1);
+        _filterBar.Add(_offlineFilter, 2);
         _computerView.Children.Add(_filterBar);
         _computerView.Children.Add(_peerItems);
     }
