@@ -818,10 +818,10 @@ public sealed partial class eViewClientService
     public Task RequestFrameAsync(bool full) => IsConnected ? SendPacketAsync(PacketCaptureForceFull, (byte)(full ? 1 : 0), 0) : Task.CompletedTask;
 
     /// <summary>
-    /// Asks the relay for the next change of the screen; with wait it answers once something
-    /// changes, without it at once.
+    /// Asks the relay for the next change of the screen, which it sends as one tile as soon as
+    /// there is one. afterTile tells a follow-up poll from the first one.
     /// </summary>
-    public Task PollQueue(bool wait = true) => IsConnected ? SendPacketAsync(PacketCaptureForceFull, 0, (byte)(wait ? 1 : 0)) : Task.CompletedTask;
+    public Task PollQueue(bool afterTile = true) => IsConnected ? SendPacketAsync(PacketCaptureForceFull, 0, (byte)(afterTile ? 1 : 0)) : Task.CompletedTask;
 
     /// <summary>
     /// Moves the remote pointer to x,y with the given button mask (1 left, 2 right); a change of
