@@ -412,7 +412,9 @@ public static class WebServerApp
             p.UserMachine = req.UserMachine;
             p.OwnName = req.OwnName;
             p.Merge = req.Merge;
-            p.AccessPassword = req.AccessPassword;
+            // An edit without a password keeps the stored one.
+            if (req.PeerId == 0 || !string.IsNullOrEmpty(req.AccessPassword))
+                p.AccessPassword = req.AccessPassword;
             p.Description = req.Description;
             EViewApiGroupDto g = !string.IsNullOrWhiteSpace(req.GroupName) ? EnsureGroup(st, a, req.GroupName.Trim()) : a.Groups.FirstOrDefault(x => x.Id == req.GroupId);
             p.GroupId = g?.Id ?? 0;

@@ -231,6 +231,7 @@ public sealed partial class MainPage : ContentPage
         _filterBar.Add(_onlineFilter, 1);
         _filterBar.Add(_offlineFilter, 2);
         _computerView.Children.Add(_filterBar);
+        _computerView.Children.Add(PlainButton("Add device", async () => await EditPeerAsync(null)));
         _computerView.Children.Add(_peerItems);
     }
 
@@ -275,6 +276,9 @@ public sealed partial class MainPage : ContentPage
         Title                   = mode.ToString();
 
         RebuildBottomTabs();
+        // Computers and Favorites list different peers from the same view.
+        if (mode is HomeMode.Computers or HomeMode.Favorites)
+            RenderPeers();
         // Debug controls are re-synced only when Settings is shown.
         if (mode == HomeMode.Settings)
             UpdateDebugState();
@@ -589,7 +593,7 @@ public sealed partial class MainPage : ContentPage
     #endregion
     #region — Account, computers and guest connection
 
-    private const int AutoRefreshSeconds = 15;
+    private const int AutoRefreshSeconds = 10;
     private bool _autoRefreshRunning;
     private Label? _toast;
 
@@ -720,8 +724,6 @@ public sealed partial class MainPage : ContentPage
     private void RenderPeerGroups(string title, IEnumerable<EViewApiPeerDto> peers, string query)
     {
         _peerItems.Children.Add(new Label { Text = title, TextColor = Ink, FontSize = 20, FontAttributes = FontAttributes.Bold });
-        if (_signedIn)
-            _peerItems.Children.Add(PlainButton("Add device", async () => await EditPeerAsync(null)));
         foreach (IGrouping<string, EViewApiPeerDto> group in peers.GroupBy(p => string.IsNullOrWhiteSpace(p.GroupName) ? "Other" : p.GroupName, StringComparer.OrdinalIgnoreCase).OrderBy(g => g.Key))
         {
             bool collapsed = _collapsedGroups.Contains(group.Key) && query.Length == 0;

@@ -19,8 +19,8 @@ public sealed partial class RemotePage
         }
         // px, py are 0..1 of the remote screen; the touch mapped onto it is where clicks and
         // drag moves land.
-        _lastX = (int)(px * Math.Max(0, _service.RemoteW - 1));
-        _lastY = (int)(py * Math.Max(0, _service.RemoteH - 1));
+        _lastX = Math.Max(0, Math.Min((int)(px * _service.RemoteW), _service.RemoteW - 1));
+        _lastY = Math.Max(0, Math.Min((int)(py * _service.RemoteH), _service.RemoteH - 1));
         switch (kind)
         {
             case CanvasTouchKind.Pressed:

@@ -366,7 +366,7 @@ public sealed partial class SessionCanvas : ContentView
                 else if (!_suppressRemoteTouch)
                 {
                     OnTouch?.Invoke(nx, ny, CanvasTouchKind.Pressed);
-                    StartLongPress(e.Location, (int)(nx * (w - 1)), (int)(ny * (h - 1)));
+                    StartLongPress(e.Location, Math.Min((int)(nx * w), w - 1), Math.Min((int)(ny * h), h - 1));
                     e.Handled = true;
                 }
                 break;

@@ -1,0 +1,169 @@
+using EViewRelay;
+using PhoneHost;
+using pl.elmetix.MyDeskViewerO;
+using SkiaSharp;
+using Xunit;
+using static MyDeskViewerO.Tests.ViewerFixture;
+
+namespace MyDeskViewerO.Tests;
+
+[Collection("viewer")]
+public class RemoteSessionTests
+{
+    private readonly ViewerFixture _f;
+
+    public RemoteSessionTests(ViewerFixture fixture) => _f = fixture;
+
+    private RemotePage Connect(Host host, string machineId, string password = "")
+    {
+        host.Type("Machine ID", machineId);
+        host.Type("Session password (optional)", password);
+        host.Tap("Connect");
+        Wait(host, () => host.CurrentPage is RemotePage);
+        var page = (RemotePage)host.OnUi(() => host.CurrentPage);
+        Wait(host, () => page.StatusText == "Live");
+        return page;
+    }
+
+    /// <summary>The colour the viewer shows at remote pixel x,y (the frame fills the 1080-wide surface).</summary>
+    private static SKColor Shown(Host host, int x, int y)
+    {
+        using SKBitmap shot = SKBitmap.Decode(host.CanvasPng());
+        float scale = 1080f / RemoteMachine.Width, top = (1920 - RemoteMachine.Height * scale) / 2;
+        return shot.GetPixel((int)(x * scale), (int)(top + y * scale));
+    }
+
+    private static (float X, float Y) Surface(int x, int y)
+    {
+        float scale = 1080f / RemoteMachine.Width;
+        return (x * scale, (1920 - RemoteMachine.Height * scale) / 2 + y * scale);
+    }
+
+    private static void Tap(Host host, int x, int y)
+    {
+        (float sx, float sy) = Surface(x, y);
+        host.Touch("down", sx, sy);
+        host.Touch("up", sx, sy);
+    }
+
+    [Fact]
+    public void V2_GuestConnectRefusesEmptyIdAndRemembersMachine()
+    {
+        string data = Directory.CreateTempSubdirectory("phone-").FullName;
+        Host host = _f.Start(data);
+        host.Tap("Connect");
+        Wait(host, () => host.Dialog?.Message == "Enter a Machine ID.");
+        host.Answer("OK");
+        Assert.IsType<MainPage>(host.OnUi(() => host.CurrentPage));
+        host.Tap("Settings");
+        host.Toggle("Remember machine");
+        host.Tap("GUEST");
+        Connect(host, "111111111");
+        Assert.Equal(new SKColor(0x1E, 0x3A, 0x5F), Shown(host, 400, 300));
+        Assert.Contains("<Machine ID: 111111111>", _f.Start(data).Describe());
+    }
+
+    [Fact]
+    public void V9_ScreenShowsLiveAndZoomsFitsPans()
+    {
+        Host host = _f.Start();
+        RemotePage page = Connect(host, "111111111");
+        RemoteMachine machine = _f.Relay.Machines["111111111"];
+        byte[] first = host.CanvasPng()!;
+        machine.Apply([40, .. "live"u8]);
+        Wait(host, () => !host.CanvasPng()!.SequenceEqual(first));
+        host.Tap("🔄");
+        Wait(host, () => page.StatusText == "Live");
+
+        host.Tap("＋");
+        Assert.Equal(1.25f, page.Canvas.DisplayZoom);
+        Assert.True(page.Canvas.PanMode);
+        byte[] before = host.CanvasPng()!;
+        host.Touch("down", 500, 900);
+        host.Touch("move", 600, 950);
+        host.Touch("up", 600, 950);
+        Wait(host, () => !host.CanvasPng()!.SequenceEqual(before));
+        host.Tap("FIT");
+        Assert.True(page.Canvas.IsAtFit);
+        host.Tap("−");
+        Assert.True(page.Canvas.IsAtFit);
+    }
+
+    [Fact]
+    public void V10_TouchesKeysAndTypingReachRemoteInOrder()
+    {
+        Host host = _f.Start();
+        RemoteMachine machine = _f.Relay.Machines["111111111"];
+        Connect(host, "111111111");
+        machine.Log.Clear();
+        Tap(host, 400, 300);
+        Wait(host, () => machine.Log.Contains("click 400,300"));
+        Wait(host, () => Shown(host, 400, 300).Red > 200);
+
+        (float sx, float sy) = Surface(100, 200);
+        host.Touch("down", sx, sy);
+        Thread.Sleep(400);
+        host.Touch("move", sx + 60, sy + 30);
+        Thread.Sleep(50);
+        host.Touch("move", sx + 120, sy + 60);
+        host.Touch("up", sx + 120, sy + 60);
+        Wait(host, () => machine.Log.Any(l => l.StartsWith("drag 100,200 -> ")));
+
+        host.Touch("down", sx, sy + 200);
+        Thread.Sleep(900);
+        host.Touch("up", sx, sy + 200);
+        Wait(host, () => machine.Log.Any(l => l.StartsWith("right-click 100,3")));
+        host.Tap("≡");
+        Wait(host, () => machine.Log.Count(l => l.StartsWith("right-click")) == 2);
+
+        machine.Log.Clear();
+        // One keystroke at a time, as a user types: the field ignores events while it resets.
+        foreach (Action keystroke in new Action[]
+        {
+            () => host.Keyboard("ab"), () => host.Keyboard(null, 1), () => host.Tap("Enter"), () => host.Keyboard("cd"),
+            () => host.Tap("Tab"), () => host.Tap("⌫"), () => host.Tap("Esc"), () => host.Keyboard("ef")
+        })
+        {
+            keystroke();
+            Thread.Sleep(100);
+        }
+        bool all = host.WaitFor(() => machine.Log.Count >= 8);
+        Assert.True(all, string.Join(" | ", machine.Log));
+        Assert.Equal(new[] { "text ab", "key 8", "key 13", "text cd", "key 9", "key 8", "key 27", "text ef" }, machine.Log.Take(8));
+        Assert.EndsWith("a\nef", machine.Text);
+    }
+
+    [Fact]
+    public void V11_SessionPasswordIsAskedAndWrongOneRefused()
+    {
+        Host host = _f.Start();
+        host.Type("Machine ID", "222222222");
+        host.Tap("Connect");
+        Wait(host, () => host.Dialog?.Message == "Session password");
+        host.Answer("1111");
+        Wait(host, () => host.Dialog?.Message == "Wrong password, try again");
+        host.Answer("4321");
+        var page = (RemotePage)host.OnUi(() => host.CurrentPage);
+        Wait(host, () => page.StatusText == "Live");
+
+        Host guest = _f.Start();
+        Connect(guest, "222222222", "4321");
+    }
+
+    [Fact]
+    public void V12_SessionEndsThenReconnectsAndGoesBack()
+    {
+        Host host = _f.Start();
+        RemotePage page = Connect(host, "111111111");
+        host.Tap("Disconnect");
+        Wait(host, () => host.Describe().Contains("[↺ Reconnect]"));
+        host.Tap("↺ Reconnect");
+        Wait(host, () => page.StatusText == "Live" && !host.Describe().Contains("[↺ Reconnect]"));
+
+        Assert.True(_f.Relay.CloseSessions("111111111") >= 1);
+        Wait(host, () => host.Describe().Contains("[↺ Reconnect]"));
+        Assert.Contains("Session closed by the remote computer", page.StatusText);
+        host.Tap("←");
+        Wait(host, () => host.CurrentPage is MainPage);
+    }
+}
