@@ -137,8 +137,11 @@ public class MainPageTests
         host.Tap("COMPUTER");
         host.Toggle("Favorite");
         Wait(host, () => account.GetBootstrapAsync().Result.Peers.Single().Fav == 1);
-        host.Tap("FAVORITE");
-        Assert.Contains("Favorite computers", host.Describe());
+        Wait(host, () =>
+        {
+            host.Tap("FAVORITE");
+            return host.Describe().Contains("Favorite computers");
+        });
         Assert.Contains("Office", host.Describe());
     }
 

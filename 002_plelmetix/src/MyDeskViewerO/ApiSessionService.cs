@@ -65,12 +65,6 @@ internal static class ApiSessionService
         return true;
     }
 
-    internal static ApiSessionInfo? Info =>
-        TryGetCredentials(out ControlSessionCredentials c)
-            ? new ApiSessionInfo(c.UserId, Preferences.Default.Get(EmailKey, ""), Preferences.Default.Get(DisplayNameKey, ""),
-                new DateTime(Preferences.Default.Get(ExpiresAtKey, 0L), DateTimeKind.Utc), Offline: false)
-            : null;
-
     internal static void Clear() => ClearLocalSession();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
