@@ -532,12 +532,10 @@ public sealed partial class eViewClientService
     // "ADMINBIN <base64>" lines, their first byte being the packet type.
     private const byte PacketCaptureChunk = 70;
     private const byte PacketTileChunk = 71;
-    private SessionRouteMode _route = SessionRouteMode.Pending;
     private Task? _receiveTask;
     private int _passwordAttempts;
     private string _passwordPrompt = "Session password";
     private int _closedByUs;
-    private bool _debugEnabled => RuntimeDebugLogging.Enabled;
 
     public Action<string> StatusHandler { set => OnStatus += value; }
     public Action<string> SessionClosedHandler { set => OnSessionClosed += value; }
@@ -563,14 +561,13 @@ public sealed partial class eViewClientService
 
     public sealed record DebugState(bool DebugEnabled, string LogPath);
 
-    public DebugState GetDebug() => new(_debugEnabled, RuntimeDebugLogging.LocalLogPath);
+    public DebugState GetDebug() => new(RuntimeDebugLogging.Enabled, RuntimeDebugLogging.LocalLogPath);
 
     public void ToggleDebug() => RuntimeDebugLogging.SetEnabled(!RuntimeDebugLogging.Enabled);
 
     private void Log(string line)
     {
-        if (_debugEnabled)
-            RuntimeDebugLogging.LogLocal("session", line);
+        RuntimeDebugLogging.LogLocal("session", line);
     }
 
     /// <summary>
@@ -586,7 +583,7 @@ public sealed partial class eViewClientService
         _guestControlClient = guest;
         _guestAccessPassword = string.IsNullOrEmpty(password) ? null : password;
         _pendingTargetDeviceId = targetMachineId;
-        _route = SessionRouteMode.Pending;
+        _sessionRouteMode = (int)SessionRouteMode.Pending;
         CurrentSid = 0;
         _captureAsm.Clear();
         _tileAsm.Clear();
@@ -701,8 +698,8 @@ public sealed partial class eViewClientService
                         break;
                     case "ACCEPT":
                         CurrentSid = int.TryParse(arg, out int sid) ? sid : 0;
-                        _route = SessionRouteMode.Relay;
-                        Log("accepted sid=" + CurrentSid + " route=" + _route);
+                        _sessionRouteMode = (int)SessionRouteMode.Relay;
+                        Log("accepted sid=" + CurrentSid + " route=" + (SessionRouteMode)_sessionRouteMode);
                         OnSessionAccepted?.Invoke(CurrentSid);
                         break;
                     case "ADMINBIN":
