@@ -1,8 +1,8 @@
 /*
  * Stand-in for the package SkiaSharp.Views.Maui.Controls, which is not served here.
  * Only the members SessionCanvas uses. SKCanvasView raises PaintSurface with a real SKSurface of
- * its CanvasSize on InvalidateSurface; the host (stubs/PhoneHost, tests) sets that size, delivers
- * touches with SendTouch, and reads the last drawn surface with Snapshot.
+ * its CanvasSize (the phone screen) on InvalidateSurface; the host (stubs/PhoneHost, tests)
+ * delivers touches with SendTouch and reads the last drawn surface with Snapshot.
  */
 using Microsoft.Maui.Controls;
 using SkiaSharp.Views.Maui;
@@ -63,8 +63,8 @@ namespace SkiaSharp.Views.Maui.Controls
         public bool EnableTouchEvents { get; set; }
         public bool IgnorePixelScaling { get; set; }
 
-        /// <summary>Surface size in pixels; the host sets it as a screen would.</summary>
-        public SKSize CanvasSize { get; private set; } = new(1080, 1920);
+        /// <summary>Surface size in pixels: the phone screen's 1080×1920.</summary>
+        public SKSize CanvasSize { get; } = new(1080, 1920);
 
         public void InvalidateSurface()
         {
@@ -79,12 +79,6 @@ namespace SkiaSharp.Views.Maui.Controls
             }
         }
 
-        /// <summary>Host side: resizes the surface and repaints.</summary>
-        public void SetCanvasSize(int width, int height)
-        {
-            CanvasSize = new SKSize(width, height);
-            InvalidateSurface();
-        }
 
         /// <summary>Host side: a touch, delivered only while touch events are enabled.</summary>
         public void SendTouch(SKTouchEventArgs e)

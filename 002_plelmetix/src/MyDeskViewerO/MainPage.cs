@@ -597,9 +597,6 @@ public sealed partial class MainPage : ContentPage
     private bool _autoRefreshRunning;
     private Label? _toast;
 
-    /// <summary>The last toast text, as the user sees it.</summary>
-    public string ToastText => _toast?.Text ?? "";
-
     private async Task LoginAsync()
     {
         string email = _email.Text?.Trim() ?? "", password = _password.Text ?? "";

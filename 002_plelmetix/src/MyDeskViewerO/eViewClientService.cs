@@ -559,9 +559,9 @@ public sealed partial class eViewClientService
     /// <summary>Told when the remote keyboard input state changes.</summary>
     public Action<bool>? KeyboardStateHandler { get; set; }
 
-    public sealed record DebugState(bool DebugEnabled, string LogPath);
+    public sealed record DebugState(bool DebugEnabled);
 
-    public DebugState GetDebug() => new(RuntimeDebugLogging.Enabled, RuntimeDebugLogging.LocalLogPath);
+    public DebugState GetDebug() => new(RuntimeDebugLogging.Enabled);
 
     public void ToggleDebug() => RuntimeDebugLogging.SetEnabled(!RuntimeDebugLogging.Enabled);
 
