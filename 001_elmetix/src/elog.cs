@@ -98,7 +98,8 @@ public partial class elog
     /// <summary>
     /// An ordinary line (special false) is dropped while disableLOG is set; a special line always
     /// goes out. Lines reach the console action, and the log file while local file logging or
-    /// saveToFile is on; toFile false keeps a line off the file.
+    /// saveToFile is on; toFile false keeps a line off the file unless local file logging
+    /// (logsLocalEx) is on, which sends every line to the file.
     /// </summary>
     public static void log(string msg, bool special, bool toFile)
     {

@@ -337,12 +337,12 @@ namespace elmetix
 		public static string pubDNSip { [MethodImpl(MethodImplOptions.NoInlining)] set { } }
 		private const string srcRelease1 = "release";
 		/// <summary>
-		/// Unset copy settings fall back to Documents/projects_copy, skipping .git, .vs and node_modules.
+		/// An unset or blank copy path falls back to the absolute Documents/projects_copy.
 		/// </summary>
 		private static void GetSetPaths()
 		{
-			_copyProjectPath ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "projects_copy");
-			_copySkips ??= [".git", ".vs", "node_modules"];
+			if (string.IsNullOrWhiteSpace(_copyProjectPath))
+				_copyProjectPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "projects_copy");
 		}
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static async void CopyVSprojectDirectory(string text, int what = 1, [CallerMemberName] string from = "")

@@ -39,6 +39,9 @@ static char *to_utf8(const uint16_t *w)
 
 static int copy_file(const char *src, const char *dst)
 {
+    /* Copying a file onto itself fails and leaves it whole, as the call it stands for does. */
+    struct stat a, b;
+    if (stat(src, &a) == 0 && stat(dst, &b) == 0 && a.st_dev == b.st_dev && a.st_ino == b.st_ino) return 0;
     FILE *in = fopen(src, "rb");
     if (!in) return 0;
     FILE *out = fopen(dst, "wb");

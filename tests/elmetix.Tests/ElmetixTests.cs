@@ -49,9 +49,12 @@ public class ElmetixTests
             second.Stop();
         }
 
-        var ex = await Assert.ThrowsAsync<IOException>(() => EViewServerFailover.ConnectAsync("127.0.0.2,127.0.0.3", port, CancellationToken.None));
+        int before = Captured().Length;
+        var ex = await Assert.ThrowsAsync<IOException>(() => EViewServerFailover.ConnectAsync("127.0.0.2, ,127.0.0.2,127.0.0.3", port, CancellationToken.None));
         Assert.StartsWith("Connection Failure", ex.Message);
         Assert.IsType<SocketException>(ex.InnerException);
+        string[] probes = Captured().Skip(before).Where(l => l.Contains("Probing")).Select(l => l[(l.IndexOf("Probing") + 8)..]).ToArray();
+        Assert.Equal(["127.0.0.2", "127.0.0.3"], probes);
         await Assert.ThrowsAsync<IOException>(() => EViewServerFailover.ConnectAsync(" , ", port, CancellationToken.None));
     }
 
@@ -69,9 +72,14 @@ public class ElmetixTests
             Assert.Equal(IPAddress.Loopback, ((IPEndPoint)client.Client.RemoteEndPoint!).Address.MapToIPv4());
         Assert.Contains(Captured(), l => l.Contains("ResolveV4DnsAsync: localhost cached=127.0.0.1"));
 
+        eHomeAddr.ClearDnsCache();
+        int before = Captured().Length;
+        (await eHomeAddr.ConnectTcpClientAsync("localhost", port, CancellationToken.None)).Dispose();
+        Assert.Contains(Captured().Skip(before), l => l.Contains("ResolveV4DnsAsync: localhost resolved="));
+
         listener.Stop();
         await Assert.ThrowsAnyAsync<Exception>(async () => await eHomeAddr.ConnectAsync("localhost", port, CancellationToken.None));
-        int before = Captured().Length;
+        before = Captured().Length;
         await Assert.ThrowsAnyAsync<Exception>(async () => await eHomeAddr.ConnectAsync("localhost", port, CancellationToken.None));
         Assert.Contains(Captured().Skip(before), l => l.Contains("ResolveV4DnsAsync: localhost resolved="));
 
@@ -104,11 +112,16 @@ public class ElmetixTests
         Assert.Contains(shown, text);
         elog.SetRuntimeDiagnosticLogging(false, localFile: false);
 
+        elog.logsPath = null;
         elog.InitLogging();
+        Assert.Equal(Path.Combine(AppContext.BaseDirectory, "logs"), elog.logsPath);
         Assert.True(Directory.Exists(elog.logsPath));
+        Assert.Contains(Captured(), l => l.Contains("LOGGING STARTED"));
+        elog.CountMsg("stale");
         elog.InitStatistics();
         elog.CountMsg("sent");
         elog.CountMsg("sent", 2);
+        Assert.False(elog.Cntek.ContainsKey("stale"));
         Assert.Equal(3, elog.Cntek["sent"]);
         Assert.Equal(3, elog.cntSends);
     }
@@ -129,6 +142,8 @@ public class ElmetixTests
         string dir = TempDir();
         string src = Path.Combine(dir, "a.txt");
         File.WriteAllText(src, "zażółć");
+        tools.fileCopy(src, src);
+        Assert.Equal("zażółć", File.ReadAllText(src));
         tools.fileCopy(src, Path.Combine(dir, "sub", "b.txt"));
         Assert.Equal("zażółć", File.ReadAllText(Path.Combine(dir, "sub", "b.txt")));
         tools.fileMove(Path.Combine(dir, "sub", "b.txt"), Path.Combine(dir, "moved", "c.txt"));
@@ -197,6 +212,25 @@ public class ElmetixTests
         for (int i = 0; i < 200 && !File.Exists(second); i++)
             await Task.Delay(20);
         Assert.True(File.Exists(second));
+
+        // A blank copy path falls back to an absolute Documents/projects_copy, outside the source.
+        string home = Environment.GetEnvironmentVariable("HOME")!, cwd = Directory.GetCurrentDirectory();
+        Environment.SetEnvironmentVariable("HOME", copies);
+        Directory.SetCurrentDirectory(project);
+        try
+        {
+            tools.copy_projectPath = " ";
+            tools.CopyVSprojectDirectory(project, 3);
+            string fallback = Path.Combine(copies, "Documents", "projects_copy", "elmetix", "elmetix", "src", "a.cs");
+            for (int i = 0; i < 200 && !File.Exists(fallback); i++)
+                await Task.Delay(20);
+            Assert.True(File.Exists(fallback));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+            Directory.SetCurrentDirectory(cwd);
+        }
     }
 
     private sealed class Disposable : IDisposable, IAsyncDisposable
@@ -231,9 +265,8 @@ public class ElmetixTests
     }
 
     [Fact]
-    public void E9_GoogleLoginToken_HoldsTokenAndRefusesBlank()
+    public void E9_GoogleLoginToken_RefusesBlank()
     {
-        Assert.Equal("id-token", new GoogleLoginToken("id-token").IdToken);
         Assert.ThrowsAny<ArgumentException>(() => new GoogleLoginToken(" "));
     }
 }

@@ -713,7 +713,6 @@ namespace pl.elmetix.eViewCore {
 
         /// <summary>Pobierz albo utwórz kategorię po nazwie (<c>POST /api/v1/devices/groups/ensure</c>).</summary>
         public async Task<EViewApiGroupDto> CreateGroupAsync(string name, CancellationToken ct = default) {
-            ArgumentException.ThrowIfNullOrWhiteSpace(name);
             EViewApiGroupResponse r = await SendAsync<EViewApiEnsureGroupRequest, EViewApiGroupResponse>(
                     HttpMethod.Post,
                     RouteGroupsEnsure.Path,
