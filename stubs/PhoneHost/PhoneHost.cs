@@ -73,6 +73,13 @@ public sealed class Host
     private static void EnablePlatform(Element element)
     {
         if (element is Page page) PlatformEnabled.SetValue(page, true);
+        // The phone keyboard goes to the entry the app focuses (Focus/Unfocus), as a platform does.
+        if (element is Entry entry)
+            entry.FocusChangeRequested += (_, e) =>
+            {
+                ((IView)entry).IsFocused = e.Focus;
+                e.Result = true;
+            };
     }
 
     public Page CurrentPage
@@ -224,10 +231,11 @@ public sealed class Host
         entry.Text = value;
     });
 
-    /// <summary>The phone keyboard on the remote session's hidden field: text appended, or characters deleted.</summary>
+    /// <summary>The phone keyboard on the entry that has focus: text appended, or characters deleted.</summary>
     public void Keyboard(string? append, int delete = 0) => Ui.Invoke(() =>
     {
-        Entry entry = All(CurrentPage).OfType<Entry>().First(e => e.Opacity == 0);
+        Entry entry = All(CurrentPage).OfType<Entry>().FirstOrDefault(e => e.IsFocused)
+            ?? throw new InvalidOperationException("No field has focus: the keyboard is closed");
         string text = entry.Text ?? "";
         entry.Text = delete > 0 ? text[..Math.Max(0, text.Length - delete)] : text + append;
     });
@@ -248,7 +256,7 @@ public sealed class Host
         picker.SelectedIndex = picker.Items.IndexOf(item);
     });
 
-    private SKCanvasView Surface() => OnUi(() => All(CurrentPage).OfType<SessionCanvas>().First().Surface);
+    private SKCanvasView Surface() => OnUi(() => All(CurrentPage).OfType<SKCanvasView>().First());
 
     /// <summary>A finger on the remote screen's surface at pixel x,y: down, move, up.</summary>
     public void Touch(string action, float x, float y, long finger = 0)
@@ -256,7 +264,7 @@ public sealed class Host
         SKCanvasView view = Surface();
         SKTouchAction kind = action switch { "down" => SKTouchAction.Pressed, "move" => SKTouchAction.Moved, "up" => SKTouchAction.Released, _ => SKTouchAction.Cancelled };
         if (kind == SKTouchAction.Pressed && finger == 0) _touchId++;
-        Ui.Invoke(() => view.SendTouch(new SKTouchEventArgs(_touchId + finger, kind, new SKPoint(x, y), kind != SKTouchAction.Released)));
+        Ui.Invoke(() => view.SendTouch(new SKTouchEventArgs(_touchId + finger, kind, new SKPoint(x, y))));
     }
 
     /// <summary>The last drawn canvas surface as PNG.</summary>

@@ -16,24 +16,21 @@ namespace SkiaSharp.Views.Maui
         Moved,
         Released,
         Cancelled,
-        Exited,
-        WheelChanged
+        Exited
     }
 
     public sealed class SKTouchEventArgs : EventArgs
     {
-        public SKTouchEventArgs(long id, SKTouchAction type, SKPoint location, bool inContact)
+        public SKTouchEventArgs(long id, SKTouchAction type, SKPoint location)
         {
             Id = id;
             ActionType = type;
             Location = location;
-            InContact = inContact;
         }
 
         public long Id { get; }
         public SKTouchAction ActionType { get; }
         public SKPoint Location { get; }
-        public bool InContact { get; }
         public bool Handled { get; set; }
     }
 

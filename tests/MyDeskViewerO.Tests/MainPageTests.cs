@@ -65,17 +65,16 @@ public class MainPageTests
         host.Tap("Login");
         Wait(host, () => host.Describe().Contains("LOGOUT"));
 
-        Host restarted = _f.Start(data);
-        Wait(restarted, () => restarted.Describe().Contains("LOGOUT"));
-        restarted.Tap("Logout");
-        Wait(restarted, () => restarted.Dialog?.Title == "Logout");
-        restarted.Answer("no");
-        Assert.Contains("LOGOUT", restarted.Describe());
-        restarted.Tap("Logout");
-        Wait(restarted, () => restarted.Dialog?.Title == "Logout");
-        restarted.Answer("yes");
-        Wait(restarted, () => restarted.Describe().Contains("Sign in to your eView account."));
-        Assert.Equal("", pl.elmetix.MyDeskViewerO.Settings.LastAuthToken);
+        using var restarted = new PhoneProcess(data);
+        restarted.Expect("LOGOUT");
+        restarted.Do("tap Logout");
+        restarted.Expect("DIALOG alert: Logout");
+        restarted.Do("answer no");
+        restarted.Expect("LOGOUT");
+        restarted.Do("tap Logout");
+        restarted.Expect("DIALOG alert: Logout");
+        restarted.Do("answer yes");
+        restarted.Expect("Sign in to your eView account.");
     }
 
     [Fact]
@@ -85,7 +84,8 @@ public class MainPageTests
         await account.AddPeerAsync("Office", "111111111", "", "Work", "");
         await account.AddPeerAsync("Laptop", "555", "", "Work", "");
         await account.AddPeerAsync("Nas", "666", "", "Home", "");
-        Host host = _f.Start();
+        string data = Directory.CreateTempSubdirectory("phone-").FullName;
+        Host host = _f.Start(data);
         Signed(host, "v4");
         Wait(host, () => host.Describe().Contains("[Office  111111111  ● online]"));
         string page = host.Describe();
@@ -115,13 +115,22 @@ public class MainPageTests
         host.Tap("COMPUTER");
         await account.AddPeerAsync("Later", "777", "", "Home", "");
         Wait(host, () => host.Describe().Contains("Later"), 15000);
+        // Auto refresh saved on goes on reloading the list after a restart.
+        using (var restarted = new PhoneProcess(data))
+        {
+            restarted.Expect("LOGOUT");
+            restarted.Do("tap COMPUTER");
+            restarted.Expect("Later");
+            await account.AddPeerAsync("Again", "888", "", "Home", "");
+            restarted.Expect("Again");
+        }
         host.Tap("Settings");
         host.Toggle("Auto refresh");
         host.Toggle("Show offline");
         host.Tap("COMPUTER");
 
         host.Tap("Office  111111111");
-        Wait(host, () => host.CurrentPage is RemotePage page2 && page2.StatusText == "Live");
+        Wait(host, () => host.CurrentPage is RemotePage && Shows(host, "Live"));
     }
 
     [Fact]
@@ -191,17 +200,20 @@ public class MainPageTests
         host.Tap("Connect");
         Wait(host, () => host.CurrentPage is RemotePage);
 
-        Host restarted = _f.Start(data);
-        restarted.Tap("Settings");
-        string page = restarted.Describe();
-        Assert.Contains("Show offline\n      (switch on)", page);
-        Assert.Contains("Remember machine\n      (switch on)", page);
-        restarted.Tap("Forget machine");
-        Wait(restarted, () => restarted.Dialog != null);
-        restarted.Answer("yes");
-        restarted.Tap("GUEST");
-        Wait(restarted, () => restarted.Describe().Contains("<Machine ID: >"));
-        Assert.Contains("<Machine ID: >", _f.Start(data).Describe());
+        using (var restarted = new PhoneProcess(data))
+        {
+            restarted.Expect("<Machine ID: 999>");
+            restarted.Do("tap Settings");
+            restarted.Expect("Show offline\n      (switch on)");
+            restarted.Expect("Remember machine\n      (switch on)");
+            restarted.Do("tap Forget machine");
+            restarted.Expect("DIALOG alert");
+            restarted.Do("answer yes");
+            restarted.Do("tap GUEST");
+            restarted.Expect("<Machine ID: >");
+        }
+        using var again = new PhoneProcess(data);
+        again.Expect("<Machine ID: >");
     }
 
     [Fact]

@@ -14,15 +14,12 @@ public class RemoteSessionTests
 
     public RemoteSessionTests(ViewerFixture fixture) => _f = fixture;
 
-    private RemotePage Connect(Host host, string machineId, string password = "")
+    private static void Connect(Host host, string machineId, string password = "")
     {
         host.Type("Machine ID", machineId);
         host.Type("Session password (optional)", password);
         host.Tap("Connect");
-        Wait(host, () => host.CurrentPage is RemotePage);
-        var page = (RemotePage)host.OnUi(() => host.CurrentPage);
-        Wait(host, () => page.StatusText == "Live");
-        return page;
+        Wait(host, () => host.CurrentPage is RemotePage && Shows(host, "Live"));
     }
 
     /// <summary>The colour the viewer shows at remote pixel x,y (the frame fills the 1080-wide surface).</summary>
@@ -60,33 +57,37 @@ public class RemoteSessionTests
         host.Tap("GUEST");
         Connect(host, "111111111");
         Assert.Equal(new SKColor(0x1E, 0x3A, 0x5F), Shown(host, 400, 300));
-        Assert.Contains("<Machine ID: 111111111>", _f.Start(data).Describe());
+        using var restarted = new PhoneProcess(data);
+        restarted.Expect("<Machine ID: 111111111>");
     }
 
     [Fact]
     public void V9_ScreenShowsLiveAndZoomsFitsPans()
     {
         Host host = _f.Start();
-        RemotePage page = Connect(host, "111111111");
+        Connect(host, "111111111");
         RemoteMachine machine = _f.Relay.Machines["111111111"];
         byte[] first = host.CanvasPng()!;
         machine.Apply([40, .. "live"u8]);
         Wait(host, () => !host.CanvasPng()!.SequenceEqual(first));
         host.Tap("🔄");
-        Wait(host, () => page.StatusText == "Live");
+        Wait(host, () => Shows(host, "Live"));
+        byte[] fit = host.CanvasPng()!;
 
         host.Tap("＋");
-        Assert.Equal(1.25f, page.Canvas.DisplayZoom);
-        Assert.True(page.Canvas.PanMode);
-        byte[] before = host.CanvasPng()!;
+        Wait(host, () => Shows(host, "Zoom 125%") && !host.CanvasPng()!.SequenceEqual(fit));
+        host.Tap("−");
+        Wait(host, () => host.CanvasPng()!.SequenceEqual(fit));
+        host.Tap("＋");
+        byte[] zoomed = host.CanvasPng()!;
+        machine.Log.Clear();
         host.Touch("down", 500, 900);
         host.Touch("move", 600, 950);
         host.Touch("up", 600, 950);
-        Wait(host, () => !host.CanvasPng()!.SequenceEqual(before));
+        Wait(host, () => !host.CanvasPng()!.SequenceEqual(zoomed));
+        Assert.DoesNotContain(machine.Log, l => l.StartsWith("click") || l.StartsWith("drag"));
         host.Tap("FIT");
-        Assert.True(page.Canvas.IsAtFit);
-        host.Tap("−");
-        Assert.True(page.Canvas.IsAtFit);
+        Wait(host, () => host.CanvasPng()!.SequenceEqual(fit));
     }
 
     [Fact]
@@ -117,6 +118,11 @@ public class RemoteSessionTests
         Wait(host, () => machine.Log.Count(l => l.StartsWith("right-click")) == 2);
 
         machine.Log.Clear();
+        // The phone keyboard types only into a focused field: ⌨ opens it.
+        Assert.Throws<InvalidOperationException>(() => host.Keyboard("x"));
+        host.Tap("⌨");
+        Wait(host, () => host.Describe().Contains("[⌨ ON]"));
+        Thread.Sleep(100);
         // One keystroke at a time, as a user types: the field ignores events while it resets.
         foreach (Action keystroke in new Action[]
         {
@@ -143,8 +149,7 @@ public class RemoteSessionTests
         host.Answer("1111");
         Wait(host, () => host.Dialog?.Message == "Wrong password, try again");
         host.Answer("4321");
-        var page = (RemotePage)host.OnUi(() => host.CurrentPage);
-        Wait(host, () => page.StatusText == "Live");
+        Wait(host, () => Shows(host, "Live"));
 
         Host guest = _f.Start();
         Connect(guest, "222222222", "4321");
@@ -154,16 +159,32 @@ public class RemoteSessionTests
     public void V12_SessionEndsThenReconnectsAndGoesBack()
     {
         Host host = _f.Start();
-        RemotePage page = Connect(host, "111111111");
+        Connect(host, "111111111");
         host.Tap("Disconnect");
         Wait(host, () => host.Describe().Contains("[↺ Reconnect]"));
         host.Tap("↺ Reconnect");
-        Wait(host, () => page.StatusText == "Live" && !host.Describe().Contains("[↺ Reconnect]"));
+        Wait(host, () => Shows(host, "Live") && !host.Describe().Contains("[↺ Reconnect]"));
 
         Assert.True(_f.Relay.CloseSessions("111111111") >= 1);
         Wait(host, () => host.Describe().Contains("[↺ Reconnect]"));
-        Assert.Contains("Session closed by the remote computer", page.StatusText);
+        Assert.True(Shows(host, "Session closed by the remote computer"));
         host.Tap("←");
         Wait(host, () => host.CurrentPage is MainPage);
+
+        // The relay itself stops mid-session: the lost link ends the session too.
+        var relay = new Relay(0, [RemoteMachine.Parse("333333333")]);
+        relay.Start();
+        Environment.SetEnvironmentVariable("EVIEW_RELAY_PORT", relay.Port.ToString());
+        try
+        {
+            Connect(host, "333333333");
+            relay.Dispose();
+            Wait(host, () => host.Describe().Contains("[↺ Reconnect]"));
+            Assert.True(Shows(host, "Connection closed"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("EVIEW_RELAY_PORT", _f.Relay.Port.ToString());
+        }
     }
 }

@@ -125,6 +125,7 @@ public sealed partial class MainPage : ContentPage
         _rememberMachine = Preferences.Default.Get(RememberMachineKey, Settings.RememberMachineId);
         _showOffline     = Preferences.Default.Get(ShowOfflineKey, false);
         _autoRefresh     = Preferences.Default.Get(AutoRefreshKey, false);
+        StartAutoRefresh();
 
         // An unparseable or unknown stored name leaves _filter at its All default.
         if (Enum.TryParse(Preferences.Default.Get(PreferredFilterKey, ComputerFilter.All.ToString()), out ComputerFilter saved))
@@ -524,6 +525,7 @@ public sealed partial class MainPage : ContentPage
             _rememberMachine  = response.ViewerOptions.RememberMachine;
             _showOffline      = response.ViewerOptions.ShowOffline;
             _autoRefresh      = response.ViewerOptions.AutoRefresh;
+            StartAutoRefresh();
             _rememberMachineToggle.IsToggled = _rememberMachine;
             _showOfflineToggle.IsToggled     = _showOffline;
             _autoRefreshToggle.IsToggled     = _autoRefresh;
@@ -541,6 +543,7 @@ public sealed partial class MainPage : ContentPage
             _rememberMachine  = response.Settings.RememberMachine;
             _showOffline      = response.Settings.ShowOffline;
             _autoRefresh      = response.Settings.AutoRefresh;
+            StartAutoRefresh();
             _rememberMachineToggle.IsToggled = _rememberMachine;
             _showOfflineToggle.IsToggled     = _showOffline;
             _autoRefreshToggle.IsToggled     = _autoRefresh;
@@ -588,6 +591,7 @@ public sealed partial class MainPage : ContentPage
 
     private void RefreshDebugControls()
     {
+        UpdateDebugState();
     }
 
     #endregion

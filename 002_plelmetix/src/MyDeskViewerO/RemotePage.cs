@@ -308,6 +308,7 @@ public sealed partial class RemotePage : ContentPage
         AddTool(_enter, 0, 7);
         AddTool(_escape, 0, 6);
         AddTool(_tab, 0, 9);
+        AddTool(_keyboard, 0, 2);
         int tapRow = 1;
         GridLength keepStripHeight = new GridLength(56, GridUnitType.Absolute);
         toolLayout.RowDefinitions[tapRow].Height = keepStripHeight;
@@ -867,11 +868,6 @@ public sealed partial class RemotePage : ContentPage
     }
 
     private Label? _statusLabel;
-
-    /// <summary>The last status or toast text shown over the screen.</summary>
-    public string StatusText => _statusLabel?.Text ?? "";
-
-    public SessionCanvas Canvas => _canvas;
 
     protected override void OnAppearing()
     {

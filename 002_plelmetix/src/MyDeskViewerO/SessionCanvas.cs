@@ -486,9 +486,6 @@ public sealed partial class SessionCanvas : ContentView
     public float DisplayZoom => _zoom;
     public bool IsAtFit => Math.Abs(_zoom - 1f) < 0.01f && _panXpx == 0 && _panYpx == 0;
 
-    /// <summary>The surface the host draws into (stand-in on this machine).</summary>
-    public SKCanvasView Surface => _view;
-
     public void FitDisplay() => ResetZoom();
 
     public void ZoomInCentered() => ZoomBy(1.25f);

@@ -264,11 +264,16 @@ public sealed partial class eViewClientService
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void ResetSessionRouteState()
     {
+        _sessionRouteMode = (int)SessionRouteMode.Pending;
+        CurrentSid = 0;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void ApplyServerRoute(int sid, SessionRouteMode route, [System.Runtime.CompilerServices.CallerMemberNameAttribute] string from = "")
     {
+        CurrentSid = sid;
+        _sessionRouteMode = (int)route;
+        Log("accepted sid=" + CurrentSid + " route=" + (SessionRouteMode)_sessionRouteMode);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -418,6 +423,8 @@ public sealed partial class eViewClientService
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void ResetCaptureDependencyState()
     {
+        _captureAsm.Clear();
+        _tileAsm.Clear();
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -583,10 +590,8 @@ public sealed partial class eViewClientService
         _guestControlClient = guest;
         _guestAccessPassword = string.IsNullOrEmpty(password) ? null : password;
         _pendingTargetDeviceId = targetMachineId;
-        _sessionRouteMode = (int)SessionRouteMode.Pending;
-        CurrentSid = 0;
-        _captureAsm.Clear();
-        _tileAsm.Clear();
+        ResetSessionRouteState();
+        ResetCaptureDependencyState();
 
         SecureTransportConnection? secure = await SecureTransport.TryConnectAsync(relayHosts, port, _cts.Token).ConfigureAwait(false);
         if (secure != null)
@@ -648,7 +653,7 @@ public sealed partial class eViewClientService
 
     private async Task ReceiveLoopAsync(CancellationToken ct)
     {
-        string reason = "Transport closed";
+        string reason = "Connection closed";
         try
         {
             while (!ct.IsCancellationRequested)
@@ -697,9 +702,7 @@ public sealed partial class eViewClientService
                             await CloseAsync(true, "Password required").ConfigureAwait(false);
                         break;
                     case "ACCEPT":
-                        CurrentSid = int.TryParse(arg, out int sid) ? sid : 0;
-                        _sessionRouteMode = (int)SessionRouteMode.Relay;
-                        Log("accepted sid=" + CurrentSid + " route=" + (SessionRouteMode)_sessionRouteMode);
+                        ApplyServerRoute(int.TryParse(arg, out int sid) ? sid : 0, SessionRouteMode.Relay);
                         OnSessionAccepted?.Invoke(CurrentSid);
                         break;
                     case "ADMINBIN":
@@ -719,7 +722,7 @@ public sealed partial class eViewClientService
         }
         catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is OperationCanceledException || ex is FormatException)
         {
-            reason = "Transport lost: " + ex.Message;
+            reason = "Connection lost: " + ex.Message;
         }
         bool expected = Interlocked.Exchange(ref _closedByUs, 1) == 1;
         Cleanup();
