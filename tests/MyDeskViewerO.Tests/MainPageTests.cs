@@ -15,7 +15,7 @@ public class MainPageTests
     {
         _f = fixture;
         // The app's API client lives as long as the process: each test starts signed out.
-        if (pl.elmetix.MyDeskViewerO.Settings.LastAuthToken.Length > 0 || Started)
+        if (Started)
             ViewerApi.LogoutAsync().GetAwaiter().GetResult();
         Started = true;
     }
@@ -80,12 +80,12 @@ public class MainPageTests
     [Fact]
     public async Task V4_ComputersGroupedSearchedFilteredAndRefreshed()
     {
+        string data = Directory.CreateTempSubdirectory("phone-").FullName;
+        Host host = _f.Start(data);
         api account = await AccountApi("v4");
         await account.AddPeerAsync("Office", "111111111", "", "Work", "");
         await account.AddPeerAsync("Laptop", "555", "", "Work", "");
         await account.AddPeerAsync("Nas", "666", "", "Home", "");
-        string data = Directory.CreateTempSubdirectory("phone-").FullName;
-        Host host = _f.Start(data);
         Signed(host, "v4");
         Wait(host, () => host.Describe().Contains("[Office  111111111  ● online]"));
         string page = host.Describe();
@@ -136,9 +136,9 @@ public class MainPageTests
     [Fact]
     public async Task V5_FavouriteSwitchFillsFavoriteTab()
     {
+        Host host = _f.Start();
         api account = await AccountApi("v5");
         await account.AddPeerAsync("Office", "111111111", "", "", "");
-        Host host = _f.Start();
         Signed(host, "v5");
         Wait(host, () => host.Describe().Contains("Office"));
         host.Tap("FAVORITE");
