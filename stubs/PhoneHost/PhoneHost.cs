@@ -231,14 +231,22 @@ public sealed class Host
         entry.Text = value;
     });
 
-    /// <summary>The phone keyboard on the entry that has focus: text appended, or characters deleted.</summary>
-    public void Keyboard(string? append, int delete = 0) => Ui.Invoke(() =>
+    /// <summary>The phone keyboard on the entry that has focus: text appended, or the delete key pressed
+    /// <paramref name="delete"/> times, one change each, 100 ms apart as a finger presses it.</summary>
+    public void Keyboard(string? append, int delete = 0)
     {
-        Entry entry = All(CurrentPage).OfType<Entry>().FirstOrDefault(e => e.IsFocused)
-            ?? throw new InvalidOperationException("No field has focus: the keyboard is closed");
-        string text = entry.Text ?? "";
-        entry.Text = delete > 0 ? text[..Math.Max(0, text.Length - delete)] : text + append;
-    });
+        for (int press = 0; press < Math.Max(1, delete); press++)
+        {
+            if (press > 0) Thread.Sleep(100);
+            Ui.Invoke(() =>
+            {
+                Entry entry = All(CurrentPage).OfType<Entry>().FirstOrDefault(e => e.IsFocused)
+                    ?? throw new InvalidOperationException("No field has focus: the keyboard is closed");
+                string text = entry.Text ?? "";
+                entry.Text = delete > 0 ? text[..Math.Max(0, text.Length - 1)] : text + append;
+            });
+        }
+    }
 
     /// <summary>Flips the switch in the row with this label (the n-th switch when label is a number).</summary>
     public void Toggle(string label) => Ui.Invoke(() =>

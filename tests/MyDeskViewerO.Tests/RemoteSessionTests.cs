@@ -162,9 +162,13 @@ public class RemoteSessionTests
         Connect(host, "111111111");
         host.Tap("Disconnect");
         Wait(host, () => host.Describe().Contains("[↺ Reconnect]"));
+        Assert.True(Shows(host, "Disconnect"));
         host.Tap("↺ Reconnect");
         Wait(host, () => Shows(host, "Live") && !host.Describe().Contains("[↺ Reconnect]"));
 
+        // The keyboard is on when the peer closes: hiding it must not cover the reason.
+        host.Tap("⌨");
+        Wait(host, () => Shows(host, "⌨ ON"));
         Assert.True(_f.Relay.CloseSessions("111111111") >= 1);
         Wait(host, () => host.Describe().Contains("[↺ Reconnect]"));
         Assert.True(Shows(host, "Session closed by the remote computer"));

@@ -807,6 +807,8 @@ public sealed partial class RemotePage : ContentPage
             HideKeyboard();
         }
         catch { }
+        // The reason is shown after HideKeyboard, so its "⌨ OFF" does not cover why the session ended.
+        Toast(reason);
         // Resetting _landscape makes UpdatePresentation use the portrait padding.
         _landscape = false;
         _menu.WidthRequest = eViewUiConstants.MenuWidth;
@@ -896,8 +898,7 @@ public sealed partial class RemotePage : ContentPage
         {
             Dispatcher.Dispatch(() =>
             {
-                Toast("Connection failed: " + ex.Message);
-                ShowSessionEnded(ex.Message);
+                ShowSessionEnded("Connection failed: " + ex.Message);
             });
         }
         finally
