@@ -78,11 +78,12 @@ public static class EViewServerFailover
                         {
                         lastError = ex;
                         SafeDispose(clientAttempt);
+                        ct.ThrowIfCancellationRequested();
                         logSpecial("EViewServerFailover: Probe [" + ep + ":" + port + "] " + addr + " - " + ex.Message);
                         }
                     }
                 }
-            catch (Exception ex)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
                 {
                 lastError = ex;
                 logSpecial("EViewServerFailover: Probe [" + ep + ":" + port + "] - " + ex.Message);

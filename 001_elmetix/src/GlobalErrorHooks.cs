@@ -42,6 +42,9 @@ public static class GlobalErrorHooks
         TaskScheduler.UnobservedTaskException += (s, e) =>
         {
             logSpecial("GlobalErrorHooks.RuntimeException: UnobservedTask");
+            Exception inner = e.Exception.InnerException ?? e.Exception;
+            logSpecial("  Exception: " + inner.GetType().FullName);
+            logSpecial("  Message: " + inner.Message);
             logSpecial("  StackTrace: " + new System.Diagnostics.StackTrace(true));
             // Marks the exception observed so the runtime treats it as handled.
             e.SetObserved();

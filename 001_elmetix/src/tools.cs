@@ -86,17 +86,21 @@ namespace elmetix
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void killProcByNameWithoutMe(string name)
 		{
-			var currentId = Process.GetCurrentProcess().Id;
+			using var current = Process.GetCurrentProcess();
+			var currentId = current.Id;
 			foreach (var p in Process.GetProcessesByName(name))
 			{
-				// Skips this process by Id, so the caller is not killed along with the other
-				// copies.
-				if (p.Id == currentId)
+				using (p)
 				{
-					continue;
-				}
+					// Skips this process by Id, so the caller is not killed along with the other
+					// copies.
+					if (p.Id == currentId)
+					{
+						continue;
+					}
 
-				p.Kill();
+					p.Kill();
+				}
 			}
 		}
 
@@ -106,7 +110,10 @@ namespace elmetix
 			// Also kills the current process if its name matches.
 			foreach (var p in Process.GetProcessesByName(name))
 			{
-				p.Kill();
+				using (p)
+				{
+					p.Kill();
+				}
 			}
 		}
 
