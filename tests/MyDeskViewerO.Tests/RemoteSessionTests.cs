@@ -1,4 +1,5 @@
 using EViewRelay;
+using Microsoft.Maui.Controls;
 using PhoneHost;
 using pl.elmetix.MyDeskViewerO;
 using SkiaSharp;
@@ -96,6 +97,18 @@ public class RemoteSessionTests
         Host host = _f.Start();
         RemoteMachine machine = _f.Relay.Machines["111111111"];
         Connect(host, "111111111");
+        // Each tool is the top view of its own cell in the tools grid, which holds it once: taps reach it.
+        host.OnUi(() =>
+        {
+            static IEnumerable<Element> Tree(Element e) => new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(Tree));
+            static bool Covers(BindableObject v, int row, int column) =>
+                Grid.GetRow(v) <= row && row < Grid.GetRow(v) + Grid.GetRowSpan(v) && Grid.GetColumn(v) <= column && column < Grid.GetColumn(v) + Grid.GetColumnSpan(v);
+            var tools = (Grid)Tree(host.CurrentPage).OfType<Button>().First(b => b.Text == "Esc").Parent;
+            Assert.Equal(tools.Children.Count, tools.Children.Distinct().Count());
+            foreach (Button tool in tools.Children.OfType<Button>().Where(b => b is not SwitchButton))
+                Assert.Same(tool, tools.Children.Cast<BindableObject>().Last(v => Covers(v, Grid.GetRow(tool), Grid.GetColumn(tool))));
+            return 0;
+        });
         machine.Log.Clear();
         Tap(host, 400, 300);
         Wait(host, () => machine.Log.Contains("click 400,300"));

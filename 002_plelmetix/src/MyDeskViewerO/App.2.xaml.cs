@@ -169,7 +169,7 @@ namespace pl.elmetix.MyDeskViewerO {
                 picker.Items.Clear();
                 int selected = 0;
                 // Only peer categories are listed. The edited peer's group is matched ignoring
-                // case; with no match, index 0 stays selected.
+                // case; an unlisted one is added below, and with none, index 0 stays selected.
                 foreach (pl.elmetix.eViewCore.EViewApiGroupDto group in groups.Where((pl.elmetix.eViewCore.EViewApiGroupDto item) => item.Kind == pl.elmetix.eViewCore.EViewGroupKind.Peers)) {
                     picker.Items.Add(group.Name);
                     if (_editing != null && string.Equals(group.Name, _editing.GroupName, StringComparison.OrdinalIgnoreCase))
@@ -177,10 +177,12 @@ namespace pl.elmetix.MyDeskViewerO {
                 }
 
                 string selectedName = "";
-                // When the peer's group is not among the listed names, IndexOf returns -1 and the
-                // picker shows no selection.
+                // When the peer's group is not among the listed names, it is added to the picker so
+                // that it stays selected and Save keeps it.
                 if (_editing != null && (picker.Items.Count == 0 || !string.Equals(picker.Items[selected], _editing.GroupName, StringComparison.OrdinalIgnoreCase)))
                     selectedName = _editing.GroupName;
+                if (selectedName.Length > 0)
+                    picker.Items.Add(selectedName);
                 // This sentinel entry is always last, and Save compares against the same literal,
                 // so both strings must stay identical.
                 picker.Items.Add("Add category...");

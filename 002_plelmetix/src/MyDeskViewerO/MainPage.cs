@@ -48,7 +48,7 @@ public sealed partial class MainPage : ContentPage
     private HomeMode _mode = HomeMode.Welcome;
     private ComputerFilter _filter = ComputerFilter.All;
     private bool _sessionReady, _rememberMachine, _showOffline, _autoRefresh, _showGuestPassword, _updatingSettings;
-    private bool _signedIn;
+    private bool _signedIn, _appeared;
     private int _working;
 
     public MainPage()
@@ -320,6 +320,9 @@ public sealed partial class MainPage : ContentPage
         Grid.SetRow(acctLabel, 1);
         // The shared shortcut button is transparent and spans both rows of the account column.
         // This way the icon and the label below it stay visible while taps reach the button.
+        // The shared buttons leave the previous bar first, as a view has one parent.
+        (_accountShortcut.Parent as Layout)?.Remove(_accountShortcut);
+        (_debugButton.Parent as Layout)?.Remove(_debugButton);
         _accountShortcut.BackgroundColor = Colors.Transparent;
         acctCol.Add(_accountShortcut);
         Grid.SetRowSpan(_accountShortcut, 2);
@@ -499,9 +502,10 @@ public sealed partial class MainPage : ContentPage
             ApiClient.SetBase(restoredBase);
 
         // When debug mode is already on at start-up, the log file is recreated, overwriting the
-        // previous run.
+        // previous run; when the page appears again, the log goes on.
         if (Debugger.DebugMode)
-            Debugger.Create(OverwriteLog: true);
+            Debugger.Create(OverwriteLog: !_appeared);
+        _appeared = true;
 
         var response = await ViewerApi.BootstrapAsync();
         _peers.Clear();

@@ -80,13 +80,13 @@ public sealed partial class RemotePage
                     if (wasDragging)
                     {
                         // A held drag with no real movement skips the final move and only releases
-                        // at the start point.
+                        // at the start point; a moved drag releases where the finger lifted.
                         if (wasMoved)
                         {
                             // Przeciąganie może wymagać aktualnego kursora podczas puszczenia (drag & drop).
                             await _service.SendPointerAsync(_lastX, _lastY, 0, false, 0);
                         }
-                        await _service.SendPointerAsync(_pointerStartX, _pointerStartY, 0);
+                        await _service.SendPointerAsync(wasMoved ? _lastX : _pointerStartX, wasMoved ? _lastY : _pointerStartY, 0);
                         // Puszczenie przytrzymanego dotyku to koniec przeciągania, nie drugi lewy klik.
                         return;
                     }
@@ -101,14 +101,17 @@ public sealed partial class RemotePage
                 }, wasDragging ? "puszczenie przeciągania" : "klik");
                 break;
             case CanvasTouchKind.Cancelled:
+                bool cancelledDrag = _pointerDragging;
                 _pointerPressed = false;
                 _pointerDragging = false;
                 _pointerMoved = false;
                 // A cancelled touch sends only the same pointer update that comes before a click,
-                // with no down or up.
+                // with no down; a drag already started is released there.
                 QueuePointerInput(async () =>
                 {
                     await _service.SendPointerAsync(_lastX, _lastY, 0, false, 0);
+                    if (cancelledDrag)
+                        await _service.SendPointerAsync(_lastX, _lastY, 0);
                 }, "anulowanie dotyku");
                 break;
         }

@@ -325,18 +325,13 @@ public sealed partial class RemotePage : ContentPage
 
         const int ExpandToolsKeyboardRow = 2;
 
-        // Grid.Add takes (view, column, row). All of these go into row 2, columns 0 to 11.
+        // Grid.Add takes (view, column, row). All of these go into row 2, columns 0 to 11. A view
+        // has one cell: right-click, keyboard and debug stay where AddTool placed them, and the zoom
+        // controls go to the top row below, so columns 1 and 5 to 10 stay free.
         toolLayout.Add(_fit, 0, ExpandToolsKeyboardRow);
-        toolLayout.Add(_rightClick, 1, ExpandToolsKeyboardRow);
         toolLayout.Add(_zoomIn, 2, ExpandToolsKeyboardRow);
         toolLayout.Add(_zoomOut, 3, ExpandToolsKeyboardRow);
         toolLayout.Add(_pan, 4, ExpandToolsKeyboardRow);
-        toolLayout.Add(_quickKeyboard, 5, ExpandToolsKeyboardRow);
-        toolLayout.Add(_debugButton, 6, ExpandToolsKeyboardRow);
-        toolLayout.Add(_zoomMinus, 7, ExpandToolsKeyboardRow);
-        toolLayout.Add(_zoomPlus, 8, ExpandToolsKeyboardRow);
-        toolLayout.Add(_zoomFit, 9, ExpandToolsKeyboardRow);
-        toolLayout.Add(_zoomPan, 10, ExpandToolsKeyboardRow);
         SwitchLayoutMode layoutSwitch = new();
         toolLayout.Add(layoutSwitch.CreateToggleButton(ModeControlExtensions.CanvasCameraWidth), 11, ExpandToolsKeyboardRow);
         _toolsPanel = toolLayout;
@@ -477,7 +472,7 @@ public sealed partial class RemotePage : ContentPage
 
     /// <summary>
     /// Places a button in the tools grid. The mapped (row, column) pair is used only for separator
-    /// buttons. Other buttons go into row 0 and span both rows only for column 0.
+    /// buttons. Other buttons go into the given row and span two rows only for column 0.
     /// </summary>
     private void AddTool(Button button, int row, int column)
     {
@@ -524,7 +519,7 @@ public sealed partial class RemotePage : ContentPage
             ? new Thickness(-7, -5 + smallButtonOverfill, smallButtonOverfill + 3, -5 + smallButtonOverfill)
             : new Thickness(column is 1 or >= 8 ? +2 : -2);
         if (button is SwitchButton switchButton) switchButton.TapControl = true;
-        Grid.SetRow(button, 0);
+        Grid.SetRow(button, row);
         Grid.SetRowSpan(button, tapSlot ? 2 : 1);
         Grid.SetColumn(button, column);
         Grid.SetColumnSpan(button, 1);
@@ -573,7 +568,7 @@ public sealed partial class RemotePage : ContentPage
     {
         if (ModeControlExtensions.IsControlState(_pan))
         {
-            _pan.BackgroundColor = _canvas.IsAtFit ? Color.FromRgb(0xC8, 0xF0, 0xD2) : AppConfig.Theme.Primary;
+            _pan.BackgroundColor = _canvas.PanMode ? Color.FromRgb(0xC8, 0xF0, 0xD2) : AppConfig.Theme.Primary;
             _pan.TextColor = Colors.White;
         }
         ModeControlExtensions.ApplyControlState(_zoomPan, _canvas.PanMode);
@@ -830,7 +825,7 @@ public sealed partial class RemotePage : ContentPage
     {
         // After one refresh interval, the first queue poll is made with false. The main-thread
         // call only starts the delay.
-        _ = MainThread.InvokeOnMainThreadAsync(async () => await Task.Delay(AppConfig.RemoteRefreshIntervalMilliseconds).ContinueWith(_ => _service.PollQueue(false), CancellationToken.None));
+        _ = MainThread.InvokeOnMainThreadAsync(async () => await Task.Delay(AppConfig.RemoteRefreshIntervalMilliseconds).ContinueWith(_ => _service.PollQueue(false), CancellationToken.None).Unwrap());
 
         HandleStatus(Locale.T("waiting"));
         // A full frame is requested at once, without waiting for the delayed poll.
@@ -839,8 +834,8 @@ public sealed partial class RemotePage : ContentPage
 
     private void HandleTile(int x, int y, int w, int h, byte[] payload)
     {
-        // Gdy poprzedni kafel jest jeszcze przetwarzany, nadchodzący kafel jest odrzucany,
-        // zatem nie wyczerpuje się kolejka podglądu.
+        // Gdy poprzedni kafel jest jeszcze przetwarzany, nadchodzący kafel jest odrzucany;
+        // bramka jest zwalniana zaraz po nałożeniu kafla.
         if (Interlocked.Exchange(ref _frameBusy, 1) != 0) return;
         try
         {
@@ -849,13 +844,12 @@ public sealed partial class RemotePage : ContentPage
             if (payload.Length < 3) { Interlocked.Exchange(ref _frameBusy, 0); return; }
             var tile = _canvas.DecodeTile(x, y, w, h, payload, payload[0], payload[1], payload[2] != 0);
             _canvas.ApplyTile(tile);
-            // The gate is released on the main thread after the pan button is updated. The next
-            // tile may therefore arrive during the delay, and each applied tile schedules one more
-            // poll.
+            // The gate is released once the tile is applied, so the next tiles of the same update
+            // are applied too. Each applied tile schedules one more poll.
+            Interlocked.Exchange(ref _frameBusy, 0);
             MainThread.BeginInvokeOnMainThread(async () =>
             {
                 UpdatePanButton();
-                Interlocked.Exchange(ref _frameBusy, 0);
                 HandleStatus("Live");
                 await Task.Delay(AppConfig.RemoteRefreshIntervalMilliseconds);
                 await _service.PollQueue();

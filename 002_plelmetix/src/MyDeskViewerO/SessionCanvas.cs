@@ -95,6 +95,7 @@ public sealed partial class SessionCanvas : ContentView
             // next paint computes the real fit scale.
             if (_frame == null || _w != w || _h != h)
             {
+                _frame?.Dispose();
                 _frame = new SKBitmap(w, h, SKColorType.Bgra8888, SKAlphaType.Premul);
                 _w = w; _h = h;
                 _lastScale = 1f;
@@ -104,18 +105,20 @@ public sealed partial class SessionCanvas : ContentView
 
     /// <summary>
     /// Decodes on the main thread, then draws at 0,0 over black so parts the image does not cover
-    /// are not left showing the old frame.
+    /// are not left showing the old frame. An undecodable or too large image is dropped; the frame
+    /// keeps its previous pixels.
     /// </summary>
     public void SetImageFrame(byte[] imageBytes)
     {
         MainThread.BeginInvokeOnMainThread(() =>
         {
+            SKBitmap? decoded = null, converted = null;
             try
             {
-                var decoded = SKBitmap.Decode(imageBytes);
+                decoded = SKBitmap.Decode(imageBytes);
                 if (decoded == null)
                     throw new InvalidOperationException("Image frame could not be decoded");
-                var converted = decoded.ColorType == SKColorType.Bgra8888 && decoded.AlphaType == SKAlphaType.Premul
+                converted = decoded.ColorType == SKColorType.Bgra8888 && decoded.AlphaType == SKAlphaType.Premul
                     ? decoded
                     : decoded.Copy(SKColorType.Bgra8888) ?? throw new InvalidOperationException("Image format conversion failed");
                 EnsureFrame(converted.Width, converted.Height);
@@ -125,12 +128,16 @@ public sealed partial class SessionCanvas : ContentView
                     canvas.Clear(SKColors.Black);
                     canvas.DrawBitmap(converted, 0, 0);
                 }
+            }
+            catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException) { }
+            finally
+            {
                 // Only a converted copy is disposed here; when no conversion was needed, converted
                 // and decoded are the same bitmap, which is disposed once on the next line.
-                if (!ReferenceEquals(decoded, converted)) converted.Dispose();
-                decoded.Dispose();
+                if (!ReferenceEquals(decoded, converted)) converted?.Dispose();
+                decoded?.Dispose();
+                _view.InvalidateSurface();
             }
-            finally { _view.InvalidateSurface(); }
         });
     }
 
@@ -163,7 +170,8 @@ public sealed partial class SessionCanvas : ContentView
             throw new InvalidOperationException("Screen too large: " + w + "x" + h);
         MainThread.BeginInvokeOnMainThread(() =>
         {
-            var tile = SKBitmap.Decode(imageBytes);
+            SKBitmap? tile;
+            try { tile = SKBitmap.Decode(imageBytes); } catch (ArgumentException) { tile = null; }
             // An undecodable tile is dropped; the frame keeps its previous pixels.
             if (tile == null) { _view.InvalidateSurface(); return; }
             lock (_lock)
@@ -435,9 +443,13 @@ public sealed partial class SessionCanvas : ContentView
 
     void View_PaintSurface(object? sender, SKPaintSurfaceEventArgs e)
     {
-        var snapshot = _frame;
-        if (snapshot == null) { e.Surface.Canvas.Clear(SKColors.Black); return; }
-        PaintFrame(e, snapshot);
+        // The lock keeps a raw copy or a clear on another thread from changing the frame mid-paint.
+        lock (_lock)
+        {
+            var snapshot = _frame;
+            if (snapshot == null) { e.Surface.Canvas.Clear(SKColors.Black); return; }
+            PaintFrame(e, snapshot);
+        }
     }
 
     void PaintFrame(SKPaintSurfaceEventArgs e, SKBitmap snapshot)
