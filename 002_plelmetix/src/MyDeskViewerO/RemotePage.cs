@@ -7,6 +7,13 @@ using System.Text.Json;
 
 namespace pl.elmetix.MyDeskViewerO;
 
+public sealed record RemoteTarget(
+    string Name,
+    string MachineId,
+    string Login,
+    string Password,
+    bool IsGuest);
+
 /// <summary>
 /// Podgląd sesji TCP eView. Ekran jest rysowany jako elementy SkiaSharp.
 /// Pasek strzałki/Menu/Enter/Esc/Tab/Backspace/⌨/Debug jest u dołu; pozostałe przyciski

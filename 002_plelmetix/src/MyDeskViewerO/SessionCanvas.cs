@@ -13,6 +13,14 @@ using SkiaSharp.Views.Maui.Controls;
 
 namespace pl.elmetix.MyDeskViewerO;
 
+public enum CanvasTouchKind
+{
+    Pressed = 0,
+    Moved = 1,
+    Released = 2,
+    Cancelled = 3
+}
+
 /// <summary>
 /// A View that displays the remote screen with zoom/pan, renders incoming screen frames
 /// (full frames or tiles blitted into the retained frame) with SkiaSharp,

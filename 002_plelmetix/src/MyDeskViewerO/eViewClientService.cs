@@ -22,6 +22,13 @@ using SkiaSharp;
 
 namespace pl.elmetix.MyDeskViewerO;
 
+enum SessionRouteMode
+{
+    Pending,
+    Direct,
+    Relay
+}
+
 public sealed partial class eViewClientService
 {
     private const string elogPrefix = "eViewClientService.cs";

@@ -42,5 +42,3 @@ namespace pl.elmetix.MyDeskViewerO {
         internal static void SetBase(string baseUrl) => EnrollmentContext.SetBase(baseUrl);
     }
 }
-namespace pl.elmetix.MyDeskViewerO {
-}
