@@ -282,7 +282,7 @@ public static class eHomeAddr
         // missing or expired entry also falls through to a new lookup.
         if (!forceRefresh && cachedResolution && cachedEntry is not null && cachedEntry.ExpiresAt > DateTimeOffset.UtcNow)
             {
-            logSpecial("SND-227 ResolveV4DnsAsync: " + host + " cached=" + cachedEntry.Address);
+            logSpecial("ResolveV4DnsAsync: " + host + " cached=" + cachedEntry.Address);
             return cachedEntry.Address;
             }
 
@@ -304,7 +304,7 @@ public static class eHomeAddr
         DnsCache[host] = new DnsCacheEntry(address, expiry);
 
         // v4only is true when the lookup returned nothing but IPv4 entries.
-        logSpecial("SND-227 ResolveV4DnsAsync: " + host + " resolved=" + address + " v4only=" + (selected.Length == addresses.Length));
+        logSpecial("ResolveV4DnsAsync: " + host + " resolved=" + address + " v4only=" + (selected.Length == addresses.Length));
         return address;
     }
 }

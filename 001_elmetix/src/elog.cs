@@ -175,14 +175,14 @@ public partial class elog
         lock (_runtimeLogGate)
             {
             // Written before the flags change, so this line goes out under the previous settings.
-            log("RUNTIME DIAGNOSTIC LOGGING " + (enabled == true ? "ENABLED" : "DISABLED") + " local=" + localFile + " trace=" + trace, false, false);
+            log("RUNTIME DIAGNOSTIC LOGGING " + (enabled ? "ENABLED" : "DISABLED") + " local=" + localFile + " trace=" + trace, false, false);
 
             // disableLOG is always the inverse of enabled.
-            disableLOG = enabled == false;
+            disableLOG = !enabled;
 
             // Both local-file flags follow localFile together.
-            logsLocal = localFile == true;
-            logsLocalEx = localFile == true;
+            logsLocal = localFile;
+            logsLocalEx = localFile;
             }
     }
 

@@ -59,10 +59,7 @@ namespace elmetix
 		[DllImport(elmetixASM64, CharSet = CharSet.Unicode, ExactSpelling = true)]
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static extern ulong DirScanCountW(string path);
-		/// <summary>
-		/// Equals ulong.MaxValue, with all 64 bits set.
-		/// </summary>
-		public const ulong dirCountError = 18446744073709551615UL;
+		public const ulong dirCountError = ulong.MaxValue;
 		[DllImport(elmetixASM64, CharSet = CharSet.Unicode, ExactSpelling = true)]
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static extern ulong DirCleanCountW(string path);
@@ -230,7 +227,7 @@ namespace elmetix
 				}
 				else
 				{
-					AppTask.addLog($"machine_id empty");
+					AppTask.addLog("machine_id empty");
 					sb.Append(defValue).Append('|');
 				}
 				// SHA256 (кросс-платформенно OK)
@@ -258,10 +255,10 @@ namespace elmetix
 			}
 
 			// Creates the parent folder before the native call.
-			string dstfile = Path.GetDirectoryName(dstpath);
-			if (!Directory.Exists(dstfile))
+			string dstDir = Path.GetDirectoryName(dstpath);
+			if (!Directory.Exists(dstDir))
 			{
-				Directory.CreateDirectory(dstfile);
+				Directory.CreateDirectory(dstDir);
 			}
 			FileMoveW(srcpath, dstpath);
 		}
@@ -273,10 +270,10 @@ namespace elmetix
 				return;
 			}
 
-			string dstfile = Path.GetDirectoryName(dstpath);
-			if (!Directory.Exists(dstfile))
+			string dstDir = Path.GetDirectoryName(dstpath);
+			if (!Directory.Exists(dstDir))
 			{
-				Directory.CreateDirectory(dstfile);
+				Directory.CreateDirectory(dstDir);
 			}
 			FileCopyW(srcpath, dstpath);            
 		}
@@ -294,20 +291,20 @@ namespace elmetix
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void fileCopy(string srcpath, string dstpath)
 		{
-			string dstfile = Path.GetDirectoryName(dstpath);
-			if (!Directory.Exists(dstfile))
+			string dstDir = Path.GetDirectoryName(dstpath);
+			if (!Directory.Exists(dstDir))
 			{
-				Directory.CreateDirectory(dstfile);
+				Directory.CreateDirectory(dstDir);
 			}
 			FileCopyW(srcpath, dstpath);
 		}
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void fileMove(string srcpath, string dstpath)
 		{
-			string dstfile = Path.GetDirectoryName(dstpath);
-			if (!Directory.Exists(dstfile))
+			string dstDir = Path.GetDirectoryName(dstpath);
+			if (!Directory.Exists(dstDir))
 			{
-				Directory.CreateDirectory(dstfile);
+				Directory.CreateDirectory(dstDir);
 			}
 			
 			FileMoveW(srcpath, dstpath);
@@ -414,13 +411,13 @@ namespace elmetix
 			// that folder exists.
 			if (Directory.Exists(targetDir))
 			{
-				targetDir += $"_copy";
+				targetDir += "_copy";
 				if (Directory.Exists(targetDir))
 				{
-					targetDir += $"_copy";
+					targetDir += "_copy";
 					if (Directory.Exists(targetDir))
 					{
-						targetDir += $"_copy";
+						targetDir += "_copy";
 					}
 				}
 			}
@@ -436,7 +433,7 @@ namespace elmetix
 			}
 			catch (Exception ex)
 			{
-				AppTask.addLog($""+ex);
+				AppTask.addLog(ex.ToString());
 			}
 		}
 	}
