@@ -42,12 +42,10 @@ namespace pl.elmetix.eViewCore {
         /// <param name="baseUrl">Tylko origin serwera — bez path/query/fragment (kontrakt §7.5); pusty gdy brak konfiguracji.</param>
         /// <param name="handler">Opcjonalny handler (np. <see cref="ApiCompatibilityMessageHandler"/>); pomijane przy wstrzykniętym <see cref="HttpClient"/>.</param>
         public api(string baseUrl = null, HttpMessageHandler handler = null) {
-            string normalized = NormalizeBaseUrlOrEmpty(baseUrl);
-            BaseUrl = normalized;
+            BaseUrl = NormalizeBaseUrlOrEmpty(baseUrl);
             // disposeHandler is true, so a handler passed in is disposed together with this client
             // and must not be reused elsewhere.
-            HttpMessageHandler effectiveHandler = handler ?? new HttpClientHandler();
-            _http = new HttpClient(effectiveHandler, disposeHandler: true) {
+            _http = new HttpClient(handler ?? new HttpClientHandler(), disposeHandler: true) {
                 Timeout = TimeSpan.FromSeconds(25)
             };
             _http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -126,9 +124,7 @@ namespace pl.elmetix.eViewCore {
                 ct: ct).ConfigureAwait(false);
         }
 
-        /// <summary>
-        /// <include file="../../apps/EViewMAUI/KvmPlanOcr.xml" path="doc/member[@name='MD-O-ServerAccessPassword']/remarks/*" />
-        /// </summary>
+        /// <summary>Reads the machine's current access password; the machine signs with its id and secret.</summary>
         public async Task<EViewApiMachineAccessPasswordResponse> FetchMachineAccessPasswordAsync(string machineId, string machineSecret, CancellationToken ct = default) {
             // Machine endpoints authenticate with machineId and secret in the body, so no bearer
             // token is attached; rotate is false, so this only reads the current password.
@@ -140,9 +136,7 @@ namespace pl.elmetix.eViewCore {
                 ct: ct).ConfigureAwait(false);
         }
 
-        /// <summary>
-        /// <include file="../../apps/EViewMAUI/KvmPlanOcr.xml" path="doc/member[@name='MD-O-ServerAccessPasswordSet']/remarks/*" />
-        /// </summary>
+        /// <summary>Sets the machine's access password; the machine signs with its id and secret.</summary>
         public async Task<EViewApiMachineAccessPasswordResponse> SetMachineAccessPasswordAsync(string machineId, string machineSecret, string password, CancellationToken ct = default) {
             return await SendAsync<EViewApiMachineAccessPasswordRequest, EViewApiMachineAccessPasswordResponse>(
                 HttpMethod.Post,
@@ -152,9 +146,7 @@ namespace pl.elmetix.eViewCore {
                 ct: ct).ConfigureAwait(false);
         }
 
-        /// <summary>
-        /// <include file="../../apps/EViewMAUI/KvmPlanOcr.xml" path="doc/member[@name='MD-O-ServerPreferences-Read']/remarks/*" />
-        /// </summary>
+        /// <summary>Reads whether the machine may be reached without a prompt.</summary>
         public async Task<EViewApiMachineAccessPreferenceResponse> FetchMachineAccessPreferenceAsync(string machineId, string machineSecret, CancellationToken ct = default) {
             return await SendAsync<EViewApiMachineAccessPreferenceRequest, EViewApiMachineAccessPreferenceResponse>(
                 HttpMethod.Post,
@@ -164,9 +156,7 @@ namespace pl.elmetix.eViewCore {
                 ct: ct).ConfigureAwait(false);
         }
 
-        /// <summary>
-        /// <include file="../../apps/EViewMAUI/KvmPlanOcr.xml" path="doc/member[@name='MD-O-ServerPreferences-Save']/remarks/*" />
-        /// </summary>
+        /// <summary>Saves whether the machine may be reached without a prompt, as the operator set it.</summary>
         public async Task<EViewApiMachineAccessPreferenceResponse> SaveMachineAccessPreferenceFromOperatorSettingsAsync(string machineId, string machineSecret, bool allowWithoutPrompt, CancellationToken ct = default) {
             return await SendAsync<EViewApiMachineAccessPreferenceRequest, EViewApiMachineAccessPreferenceResponse>(
                 HttpMethod.Post,
@@ -176,9 +166,7 @@ namespace pl.elmetix.eViewCore {
                 ct: ct).ConfigureAwait(false);
         }
 
-        /// <summary>
-        /// <include file="../../apps/EViewMAUI/KvmPlanOcr.xml" path="doc/member[@name='MD-O-SystemPingState']/remarks/*" />
-        /// </summary>
+        /// <summary>The machine's last reported system information.</summary>
         public async Task<EViewApiMachineSystemResponse> FetchMachineSystemAsync(string machineId, CancellationToken ct = default) {
             // machineId goes into the URL path, so it is formatted by the path helper rather than
             // sent in a body.
@@ -189,10 +177,7 @@ namespace pl.elmetix.eViewCore {
                 ct: ct).ConfigureAwait(false);
         }
 
-        /// <summary>
-        /// <include file="../../apps/EViewMAUI/KvmPlanOcr.xml" path="doc/member[@name='MD-W-ServiceActionConsume']/remarks/*" />
-        /// <include file="../../apps/EViewMAUI/KvmPlanOcr.xml" path="doc/member[@name='MD-W-Key-RestartApp']/param[@name=&quot;action&quot;]/remarks/*" />
-        /// </summary>
+        /// <summary>Consumes a service-action intent granted for the machine.</summary>
         public async Task<EViewApiServiceActionConsumeResponse> ConsumeServiceActionIntentAsync(string token, string machineId, SvcInteractiveProcessAction action, CancellationToken ct = default) {
             // The action travels as its enum name, so renaming an enum member changes the value
             // sent to the server.
@@ -215,7 +200,7 @@ namespace pl.elmetix.eViewCore {
                 ct: ct).ConfigureAwait(false);
         }
 
-        // MARK: Auth (BUG-10: pełny flow login = ustawienie tokenu + deviceId zarazem)
+        // MARK: Auth (pełny flow login = ustawienie tokenu + deviceId zarazem)
 
         /// <summary>
         /// Logowanie hasłem (<c>POST /auth/login</c>, §3): na sukces ustawia sesję (token + deviceId spinane ten sam identyfikator, co X-EView-Device).
@@ -413,7 +398,7 @@ namespace pl.elmetix.eViewCore {
         public async Task<bool> DeletePeerAsync(double peerId, string machineId, string userMachine, CancellationToken ct = default) {
             // Blank ids return false without any request being sent.
             if (string.IsNullOrWhiteSpace(machineId) || string.IsNullOrWhiteSpace(userMachine)) return false;
-            string url = VppPeerWire.PathDeletePeer(peerId);
+            string url = PeerWire.PathDeletePeer(peerId);
             EViewApiDeletePeerResponse r = await SendAsync<EViewApiPeerDeleteRequest, EViewApiDeletePeerResponse>(
                 HttpMethod.Post,
                 url,
@@ -427,14 +412,14 @@ namespace pl.elmetix.eViewCore {
         public Task<bool> DeletePeerAsync(string peerClientId, string machineId, string userMachine, CancellationToken ct = default) {
             // An id that cannot be parsed returns false without a request, matching the numeric
             // overload's result for a refused delete.
-            if (!VppPeerWire.TryParseClientPeerIdToDouble(peerClientId, out double id)) return Task.FromResult(false);
+            if (!PeerWire.TryParseClientPeerIdToDouble(peerClientId, out double id)) return Task.FromResult(false);
             return DeletePeerAsync(id, machineId, userMachine, ct);
         }
 
         // MARK: API
 
         public async Task<EViewApiPeerFavoriteResponse> ToggleDeviceFavoriteAsync(double peerId, string machineId, string userMachine, int fav, CancellationToken ct = default) {
-            string url = VppPeerWire.PathTogglePeerFavorite(peerId);
+            string url = PeerWire.PathTogglePeerFavorite(peerId);
             return await SendAsync<EViewApiPeerFavoriteRequest, EViewApiPeerFavoriteResponse>(
                     HttpMethod.Post,
                     url,
@@ -503,9 +488,9 @@ namespace pl.elmetix.eViewCore {
             string content = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
             // The diagnostic result is discarded; logging never affects the outcome of the
             // request.
-            _ = Services.Diagnostic.Check($"API {((int)response.StatusCode).ToString()} {response.StatusCode.ToString()}");
+            _ = Services.Diagnostic.Check($"API {(int)response.StatusCode} {response.StatusCode}");
             if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized) {
-                _ = Services.Diagnostic.Check($"API Unauthorized: {body?.GetType()?.Name}/{relativeUrl}");
+                _ = Services.Diagnostic.Check($"API Unauthorized: {body?.GetType().Name}/{relativeUrl}");
             }
             if (!response.IsSuccessStatusCode) {
                 return OnFailure<TResponse>(response.StatusCode, content);
@@ -574,21 +559,19 @@ namespace pl.elmetix.eViewCore {
             throw new EViewRuntimeException(System.Net.HttpStatusCode.InternalServerError, "API response deserialization failed.");
         }
 
-        /// <summary>
-        /// <include file="../../apps/EViewMAUI/KvmPlanOcr.xml" path="doc/member[@name='MD-87-UpdateCheck-AndroidApk']/remarks/*" />
-        /// </summary>
+        /// <summary>Downloads the Android package; id is its byte length and expectedSha256 its digest from the manifest.</summary>
         public async Task<byte[]> DownloadFullApk(
             long id,
             CancellationToken ct = default,
             string expectedSha256 = null) {
             // This request sends neither the device header nor a bearer token, unlike every call
             // routed through SendAsync.
-            using var age = new HttpRequestMessage(HttpMethod.Get, BaseUrl + "/Client/eView.apk");
+            using var request = new HttpRequestMessage(HttpMethod.Get, BaseUrl + "/Client/eView.apk");
             HttpResponseMessage resp;
             try {
                 // ResponseHeadersRead hands back the response before the body is buffered, so the
                 // content type can reject a non-package reply without downloading it.
-                resp = await _http.SendAsync(age, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+                resp = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
             } catch (HttpRequestException ex) {
                 throw new EViewRuntimeException(ApiUpdateDownloadFailure.DownloadIoMap(ex), ex.Message, ex);
             } catch (TaskCanceledException ex) { // ct kill
@@ -601,8 +584,8 @@ namespace pl.elmetix.eViewCore {
             // The HTTP status is not checked separately; the content-type gate is what rejects
             // error pages, and the sniffed kind is attached to the inner exception.
             if (!IsApkMediaType(resp.Content.Headers.ContentType?.MediaType)) {
-                ApkInvalidContentKind bad = await ThrowOnApkContentMatchWithSniff(resp).ConfigureAwait(false);
-                throw new EViewRuntimeException(ApiUpdateDownloadFailure.FileUnavailable(), $"APK not served", new ApkContentException(bad));
+                ApkInvalidContentKind bad = await SniffApkContentKind(resp).ConfigureAwait(false);
+                throw new EViewRuntimeException(ApiUpdateDownloadFailure.FileUnavailable(), "APK not served", new ApkContentException(bad));
             }
 
             byte[] buf;
@@ -689,7 +672,7 @@ namespace pl.elmetix.eViewCore {
         private static string PathMonitorMachineActivity(string machineId) => ApiPrefix + "/monitor/activity/" + Uri.EscapeDataString(machineId ?? "");
 
         /// <summary>Peer ids travel as invariant numbers in the path (peers/{id}/…).</summary>
-        private static class VppPeerWire {
+        private static class PeerWire {
             public static string PathDeletePeer(double peerId) => RoutePeers.Path + "/" + peerId.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/delete";
 
             public static string PathTogglePeerFavorite(double peerId) => RoutePeers.Path + "/" + peerId.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/favorite";
@@ -744,7 +727,7 @@ namespace pl.elmetix.eViewCore {
             || string.Equals(mediaType, "application/octet-stream", StringComparison.OrdinalIgnoreCase);
 
         /// <summary>Sniffs what was served instead of a package from the start of the body.</summary>
-        private static async Task<ApkInvalidContentKind> ThrowOnApkContentMatchWithSniff(HttpResponseMessage resp) {
+        private static async Task<ApkInvalidContentKind> SniffApkContentKind(HttpResponseMessage resp) {
             string head;
             try {
                 head = (await resp.Content.ReadAsStringAsync().ConfigureAwait(false)).TrimStart();

@@ -169,7 +169,7 @@ namespace pl.elmetix.eViewCore
         /// <summary>
         /// Same default rule as Lang: used only when the reply omits the field.
         /// </summary>
-        public string ThemeMode { get; set; } = "light";
+        public string ThemeMode { get; set; } = EViewThemeMode.Light;
         public bool SmartFramesEnabled { get; set; }
         public bool SmartFramesRequestFullOnDependencyLoss { get; set; }
         public bool SmartFramesIgnoreRightClick { get; set; }
