@@ -197,10 +197,7 @@ public sealed partial class MainPage : ContentPage
 
     private void CreateLoginView()
     {
-        // The variable is declared first so the click handler can capture it and change the
-        // button's own text.
-        Button toggleVisibility = null!;
-        toggleVisibility = PlainButton("Show");
+        Button toggleVisibility = PlainButton("Show");
         toggleVisibility.Clicked += (_, _) =>
         {
             _password.IsPassword     = !_password.IsPassword;
@@ -377,7 +374,7 @@ public sealed partial class MainPage : ContentPage
         tabContent.Add(button, 0, 0);
         Grid.SetRowSpan(button, 2);
         button.Clicked += (_, _) => ShowMode(mode);
-        bar.Add(tabContent, bar.GetColumnSpan(_bottomTabs.Children.LastOrDefault() as Grid ?? bar) >= 0 ? NextTabIndex(bar) : 0);
+        bar.Add(tabContent, NextTabIndex(bar));
     }
 
     private void SetStatus(string value, bool error = false)
@@ -587,8 +584,8 @@ public sealed partial class MainPage : ContentPage
         // Assigning the switch raises OnDebugToggled only if the value differs from
         // Debugger.DebugMode.
         _debugToggle.IsToggled   = Debugger.DebugMode;
-        _debugButton.Text        = Debugger.DebugMode ? "🐾" : "🐾";
-        _debugButton.BorderColor = new Color(0, 0, 0, 0);
+        _debugButton.Text        = "🐾";
+        _debugButton.BorderColor = Colors.Transparent;
         _debugButton.Shadow      = new Shadow();
         Debugger.MainPage        = this;
     }

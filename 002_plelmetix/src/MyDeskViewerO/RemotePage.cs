@@ -21,11 +21,6 @@ public sealed record RemoteTarget(
 /// </summary>
 public sealed partial class RemotePage : ContentPage
 {
-    /// <summary>
-    /// The value is a fixed string constant and is not read by any of the methods shown here.
-    /// </summary>
-    private const string SessionUiRevision = "MDV_O_SESSION_END_R4_20261111";
-
     private readonly RemoteTarget _target;
     private readonly string _host;
     private readonly int _port;
@@ -170,9 +165,9 @@ public sealed partial class RemotePage : ContentPage
             LongPressHandler = (x, y) => QueuePointerInput(() => _service.RightClickAsync(x, y), "prawy klik"),
             TouchHandler = HandleTouch
         };
-        int iosDark = AppConfig.Theme.WorkspaceDark;
+        int workspaceDark = AppConfig.Theme.WorkspaceDark;
         // Splits a 0xRRGGBB int into its channels, e.g. 0x1E2A38 gives R=0x1E, G=0x2A, B=0x38.
-        _canvas.BackgroundColor = Color.FromRgb((iosDark >> 16) & 0xff, (iosDark >> 8) & 0xff, iosDark & 0xff);
+        _canvas.BackgroundColor = Color.FromRgb((workspaceDark >> 16) & 0xff, (workspaceDark >> 8) & 0xff, workspaceDark & 0xff);
 
         _menu = Action("☰", async (_, _) =>
         {
@@ -341,7 +336,6 @@ public sealed partial class RemotePage : ContentPage
         toolLayout.Add(_pan, 4, ExpandToolsKeyboardRow);
         SwitchLayoutMode layoutSwitch = new();
         toolLayout.Add(layoutSwitch.CreateToggleButton(ModeControlExtensions.CanvasCameraWidth), 11, ExpandToolsKeyboardRow);
-        _toolsPanel = toolLayout;
         _toolsPanel.IsVisible = true;
         _toolsPanel.HorizontalOptions = LayoutOptions.Start;
         // Kompaktowy wiersz jest zakotwiczony na dole i nie rozciąga się na cały ekran.
@@ -438,7 +432,7 @@ public sealed partial class RemotePage : ContentPage
 
         // Row 0 takes the remaining height for the canvas, row 1 is a one-point line, and row 2
         // sizes to the bottom controls.
-        Content = new Grid { RowDefinitions = { new RowDefinition(), new RowDefinition { Height = new GridLength(1, GridUnitType.Absolute) }, new RowDefinition { Height = GridLength.Auto } }, BackgroundColor = Color.FromRgb((iosDark >> 16) & 0xff, (iosDark >> 8) & 0xff, iosDark & 0xff), Padding = 0 };
+        Content = new Grid { RowDefinitions = { new RowDefinition(), new RowDefinition { Height = new GridLength(1, GridUnitType.Absolute) }, new RowDefinition { Height = GridLength.Auto } }, BackgroundColor = Color.FromRgb((workspaceDark >> 16) & 0xff, (workspaceDark >> 8) & 0xff, workspaceDark & 0xff), Padding = 0 };
         // Opacity 0 and a 1×1 size keep the Entry invisible yet still focusable, which iOS needs
         // before it will show the keyboard.
         _keyboardCapture = new Entry
@@ -483,7 +477,6 @@ public sealed partial class RemotePage : ContentPage
     /// </summary>
     private void AddTool(Button button, int row, int column)
     {
-        var toolLayout = (_toolsPanel as Grid)!;
         (int fifthRow, int fifthColumn, bool tapSlot) = column switch
         {
             0 => (1, 6, true),
@@ -513,7 +506,7 @@ public sealed partial class RemotePage : ContentPage
             Grid.SetRowSpan(separator, 2);
             Grid.SetColumn(separator, column);
             Grid.SetColumnSpan(separator, 1);
-            toolLayout.Add(separator);
+            _toolsPanel.Add(separator);
             return;
         }
         button.HorizontalOptions = LayoutOptions.Center;
@@ -530,7 +523,7 @@ public sealed partial class RemotePage : ContentPage
         Grid.SetRowSpan(button, tapSlot ? 2 : 1);
         Grid.SetColumn(button, column);
         Grid.SetColumnSpan(button, 1);
-        toolLayout.Add(button);
+        _toolsPanel.Add(button);
     }
 
     /// <summary>
@@ -558,8 +551,7 @@ public sealed partial class RemotePage : ContentPage
     private void UpdateDebugButton()
     {
         bool active = _service.GetDebug().DebugEnabled;
-        IconKind symbol = active ? IconKind.Debug : IconKind.Debug;
-        ModeControlExtensions.ApplySymbol(_debugButton, symbol);
+        ModeControlExtensions.ApplySymbol(_debugButton, IconKind.Debug);
         _debugButton.BackgroundColor = active ? Color.FromRgb(0xC8, 0xF0, 0xD2) : AppConfig.Theme.Primary;
         _debugButton.TextColor = Colors.White;
     }
@@ -825,7 +817,7 @@ public sealed partial class RemotePage : ContentPage
         UpdatePresentation();
 
         // A second unfocus, in case the keyboard field still holds focus after HideKeyboard.
-        if (_keyboardCapture.IsFocused) ContentGridExtensions.Unfocus(_keyboardCapture);
+        if (_keyboardCapture.IsFocused) _keyboardCapture.Unfocus();
     }
 
     private void HandleAccepted(int sid)

@@ -86,28 +86,27 @@ namespace pl.elmetix.MyDeskViewerO {
             try {
                 pl.elmetix.eViewCore.api api = await EnrollmentContext.ApiCore();
                 pl.elmetix.eViewCore.EViewApiGroupDto[] groups = await api.ListGroupsAsync();
-                Microsoft.Maui.Controls.Picker picker = _groups;
-                picker.Items.Clear();
+                _groups.Items.Clear();
                 int selected = 0;
                 // Only peer categories are listed. The edited peer's group is matched ignoring
                 // case; an unlisted one is added below, and with none, index 0 stays selected.
                 foreach (pl.elmetix.eViewCore.EViewApiGroupDto group in groups.Where((pl.elmetix.eViewCore.EViewApiGroupDto item) => item.Kind == pl.elmetix.eViewCore.EViewGroupKind.Peers)) {
-                    picker.Items.Add(group.Name);
+                    _groups.Items.Add(group.Name);
                     if (_editing != null && string.Equals(group.Name, _editing.GroupName, StringComparison.OrdinalIgnoreCase))
-                        selected = picker.Items.Count - 1;
+                        selected = _groups.Items.Count - 1;
                 }
 
                 string selectedName = "";
                 // When the peer's group is not among the listed names, it is added to the picker so
                 // that it stays selected and Save keeps it.
-                if (_editing != null && (picker.Items.Count == 0 || !string.Equals(picker.Items[selected], _editing.GroupName, StringComparison.OrdinalIgnoreCase)))
+                if (_editing != null && (_groups.Items.Count == 0 || !string.Equals(_groups.Items[selected], _editing.GroupName, StringComparison.OrdinalIgnoreCase)))
                     selectedName = _editing.GroupName;
                 if (selectedName.Length > 0)
-                    picker.Items.Add(selectedName);
+                    _groups.Items.Add(selectedName);
                 // This sentinel entry is always last, and Save compares against the same literal,
                 // so both strings must stay identical.
-                picker.Items.Add("Add category...");
-                picker.SelectedIndex = selectedName.Length > 0 ? picker.Items.IndexOf(selectedName) : selected;
+                _groups.Items.Add("Add category...");
+                _groups.SelectedIndex = selectedName.Length > 0 ? _groups.Items.IndexOf(selectedName) : selected;
                 _name.Text = _editing == null ? "" : _editing.DisplayName;
                 _machineId.Text = _editing == null ? "" : ScreenPreview.FormatMachineId(_editing.MachineId);
                 _description.Text = _editing == null ? "" : _editing.DescriptionText;

@@ -423,7 +423,7 @@ public sealed partial class eViewClientService
             Interlocked.Increment(ref _adaptiveWindowCompletedFrames);
             Interlocked.Increment(ref _adaptiveWindowChunkedFrames);
             Interlocked.Add(ref _adaptiveWindowBytes, bytes.Length);
-            _ = ApplyTileImageAsync(a.X, a.Y, a.W, a.H, bytes, CurrentSid, "eViewClientService.cs", 0);
+            _ = ApplyTileImageAsync(a.X, a.Y, a.W, a.H, bytes, CurrentSid, elogPrefix, 0);
         }
     }
 
@@ -506,7 +506,7 @@ public sealed partial class eViewClientService
             var split = token.Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
             // Exactly one ':' separator is accepted, so a token with more colons is skipped. The
             // port must be in the range 1–65535.
-            if (split.Length != 2 || !int.TryParse(split[^1], out var port) || port < 1 || port > 65535)
+            if (split.Length != 2 || !int.TryParse(split[^1], out var port) || port < 1 || port > IPEndPoint.MaxPort)
                 continue;
             if (!P2PAddressUtils.TryGetDiscoveryRoutableAddress(split[0], out var addr))
                 continue;
