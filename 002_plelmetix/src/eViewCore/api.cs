@@ -120,7 +120,7 @@ namespace pl.elmetix.eViewCore {
             return await SendAsync<EViewApiMachineActivityRequest, EViewApiMachineTelemetryWriteResponse>(
                 HttpMethod.Post,
                 RouteMachineTelemetry.Path,
-                new EViewApiMachineActivityRequest { MachineId = machineId, MachineSecret = machineSecret, EventType = eventType, UptimeSeconds = (int)Math.Min(uptimeSeconds, int.MaxValue) },
+                new EViewApiMachineActivityRequest { MachineId = machineId, MachineSecret = machineSecret, EventType = eventType, UptimeSeconds = Math.Min(uptimeSeconds, int.MaxValue) },
                 ct: ct).ConfigureAwait(false);
         }
 
